@@ -82,7 +82,7 @@ namespace License.Client
                 app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             try
             {
-                if (state.Status == TrialState.StatusCode.Running)
+                if (state.Status == TrialStatus.Active)
                 {
                     try
                     {

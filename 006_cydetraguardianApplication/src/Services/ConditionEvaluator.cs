@@ -60,9 +60,9 @@ public sealed class ConditionEvaluator : IConditionEvaluator
         // booleans. This keeps AND/OR/NOT behavior predictable regardless of tree shape.
         return group.GroupOperator switch
         {
-            ConditionGroupOperator.And => localResults.Count == 0 || localResults.All(x => x),
-            ConditionGroupOperator.Or => localResults.Any(x => x),
-            ConditionGroupOperator.Not => localResults.All(x => !x),
+            ConditionGroupOperator.All => localResults.Count == 0 || localResults.All(x => x),
+            ConditionGroupOperator.Any => localResults.Any(x => x),
+            ConditionGroupOperator.None => localResults.All(x => !x),
             _ => false
         };
     }
@@ -81,17 +81,17 @@ public sealed class ConditionEvaluator : IConditionEvaluator
             // Each condition type reads one fact from the filesystem entry. The operator then
             // describes how to compare that fact with Value and, where relevant, SecondaryValue.
             ConditionType.FileName => MatchString(item.Name, condition, comparison, regexOptions),
-            ConditionType.FullPath => MatchString(item.FullPath, condition, comparison, regexOptions),
+            ConditionType.Path => MatchString(item.FullPath, condition, comparison, regexOptions),
             ConditionType.Extension => MatchExtension(item.Extension, condition, comparison, regexOptions),
-            ConditionType.FileKind => MatchString(item.ItemKind.ToString(), condition, comparison, regexOptions),
-            ConditionType.SizeInBytes => MatchLong(item.SizeInBytes, condition),
-            ConditionType.AgeInDays => MatchLong((long)(DateTimeOffset.UtcNow - item.CreatedUtc).TotalDays, condition),
-            ConditionType.LastModifiedAgeInDays => MatchLong((long)(DateTimeOffset.UtcNow - item.LastWriteUtc).TotalDays, condition),
-            // CreatedDate and AgeInDays use the same underlying calculation.
-            ConditionType.CreatedDate => MatchLong((long)(DateTimeOffset.UtcNow - item.CreatedUtc).TotalDays, condition),
+            ConditionType.ItemKind => MatchString(item.ItemKind.ToString(), condition, comparison, regexOptions),
+            ConditionType.FileSize => MatchLong(item.SizeInBytes, condition),
+            ConditionType.Age => MatchLong((long)(DateTimeOffset.UtcNow - item.CreatedUtc).TotalDays, condition),
+            ConditionType.LastWriteTime => MatchLong((long)(DateTimeOffset.UtcNow - item.LastWriteUtc).TotalDays, condition),
+            // CreationTime and Age use the same underlying calculation.
+            ConditionType.CreationTime => MatchLong((long)(DateTimeOffset.UtcNow - item.CreatedUtc).TotalDays, condition),
             ConditionType.ArchiveType => MatchArchiveType(item, condition),
             ConditionType.Attributes => MatchAttributes(item.Attributes, condition, comparison),
-            ConditionType.FileContentText => await MatchTextContentAsync(item, condition, comparison, regexOptions, cancellationToken),
+            ConditionType.TextContent => await MatchTextContentAsync(item, condition, comparison, regexOptions, cancellationToken),
             _ => false
         };
     }
@@ -106,7 +106,7 @@ public sealed class ConditionEvaluator : IConditionEvaluator
             ConditionOperator.Contains => actual.Contains(expected, comparison),
             ConditionOperator.StartsWith => actual.StartsWith(expected, comparison),
             ConditionOperator.EndsWith => actual.EndsWith(expected, comparison),
-            ConditionOperator.Matches => SafeRegex(actual, expected, regexOptions),
+            ConditionOperator.Regex => SafeRegex(actual, expected, regexOptions),
             ConditionOperator.Equals => string.Equals(actual, expected, comparison),
             ConditionOperator.NotEquals => !string.Equals(actual, expected, comparison),
             _ => false

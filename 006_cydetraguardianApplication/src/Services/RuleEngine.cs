@@ -1,0 +1,257 @@
+using Microsoft.Extensions.Logging;
+using cydetra.guardian.Application.Abstractions;
+using cydetra.guardian.Application.Models;
+using cydetra.guardian.Domain.Entities;
+using cydetra.guardian.Domain.Enums;
+
+namespace cydetra.guardian.Application.Services;
+
+public sealed class RuleEngine : IRuleEngine
+{
+    private readonly IFolderSourceService _folderSourceService;
+    private readonly IConditionEvaluator _conditionEvaluator;
+    private readonly ITriggerEvaluator _triggerEvaluator;
+    private readonly IActionExecutor _actionExecutor;
+    private readonly IExecutionJournalService _journalService;
+    private readonly IExecutionActivityService _activityService;
+    private readonly IRuleRuntimeStateService _runtimeStateService;
+    private readonly ILogger<RuleEngine> _logger;
+
+    public RuleEngine(
+        IFolderSourceService folderSourceService,
+        IConditionEvaluator conditionEvaluator,
+        ITriggerEvaluator triggerEvaluator,
+        IActionExecutor actionExecutor,
+        IExecutionJournalService journalService,
+        IExecutionActivityService activityService,
+        IRuleRuntimeStateService runtimeStateService,
+        ILogger<RuleEngine> logger)
+    {
+        _folderSourceService = folderSourceService;
+        _conditionEvaluator = conditionEvaluator;
+        _triggerEvaluator = triggerEvaluator;
+        _actionExecutor = actionExecutor;
+        _journalService = journalService;
+        _activityService = activityService;
+        _runtimeStateService = runtimeStateService;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Runs the folder's triggered rules in Priority order (lowest first) over the items of the
+    /// trigger. A run that triggers no rule writes no job and returns an empty result.
+    /// </summary>
+    public async Task<RuleExecutionResult> ExecuteFolderAsync(MonitoredFolder folder, TriggerContext triggerContext, bool dryRun, CancellationToken cancellationToken = default)
+    {
+        var rules = SelectRules(folder, triggerContext);
+        if (rules.Count == 0)
+        {
+            return new RuleExecutionResult();
+        }
+
+        using var folderScope = _activityService.BeginFolder(folder.Id);
+        var job = await _journalService.CreateJobAsync(folder, triggerContext, cancellationToken);
+        var result = new RuleExecutionResult { JobId = job.Id };
+        var affectedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var statuses = new List<ExecutionStatus>();
+        try
+        {
+            await RunRulesAsync(folder, triggerContext, rules, async (rule, item, matched, ct) =>
+            {
+                var preview = new PreviewItem { Path = item.FullPath, RuleName = rule.Name, Matched = matched };
+                var status = ExecutionStatus.Skipped;
+                if (matched)
+                {
+                    using var itemScope = _activityService.BeginItem(folder.Id, rule.Id, item.FullPath);
+                    status = await RunActionsAsync(rule, item, dryRun, preview.PlannedActions, ct);
+                    affectedPaths.Add(item.FullPath);
+                    statuses.Add(status);
+                }
+
+                preview.Status = status.ToString();
+                result.Items.Add(preview);
+                await _journalService.AppendItemAsync(job.Id, new ExecutionItem
+                {
+                    ExecutionJobId = job.Id,
+                    Path = item.FullPath,
+                    RuleName = rule.Name,
+                    Matched = matched,
+                    Status = status,
+                    Details = string.Join(Environment.NewLine, preview.PlannedActions)
+                }, ct);
+            }, trackActivity: true, cancellationToken);
+
+            await _journalService.CompleteJobAsync(job.Id, CombineStatuses(statuses), null, affectedPaths.Count, cancellationToken);
+        }
+        catch (Exception exception)
+        {
+            var canceled = exception is OperationCanceledException;
+            if (!canceled)
+            {
+                _logger.LogError(exception, "Rule execution failed for folder {Folder}", folder.DisplayName);
+            }
+
+            await _journalService.CompleteJobAsync(job.Id, ExecutionStatus.Failed, canceled ? "Canceled" : exception.Message, affectedPaths.Count, CancellationToken.None);
+            throw;
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Matches every active rule of the folder against its items and lists the actions that would
+    /// run, without running actions, touching runtime state or writing a job.
+    /// </summary>
+    public async Task<PreviewResult> PreviewFolderAsync(MonitoredFolder folder, CancellationToken cancellationToken = default)
+    {
+        var context = new TriggerContext { TriggerType = TriggerType.Manual, TriggerSource = TriggerSource.Preview };
+        var items = new List<PreviewItem>();
+        await RunRulesAsync(folder, context, SelectRules(folder, context), (rule, item, matched, _) =>
+        {
+            var preview = new PreviewItem { Path = item.FullPath, RuleName = rule.Name, Matched = matched, Status = matched ? "Planned" : "NotMatched" };
+            if (matched)
+            {
+                preview.PlannedActions.AddRange(EffectiveActions(rule).Select(DescribeAction));
+            }
+
+            items.Add(preview);
+            return Task.CompletedTask;
+        }, trackActivity: false, cancellationToken);
+
+        return new PreviewResult { Items = items };
+    }
+
+    private List<RuleDefinition> SelectRules(MonitoredFolder folder, TriggerContext context)
+        => folder.Rules.Where(rule => _triggerEvaluator.ShouldTrigger(rule, context)).OrderBy(rule => rule.Priority).ToList();
+
+    /// <summary>
+    /// Walks rules outside and items inside; the items are enumerated once, so actions of an
+    /// earlier rule do not widen an event run into a folder scan. An item matched by a rule with
+    /// StopProcessingOnMatch is not offered to later rules.
+    /// </summary>
+    private async Task RunRulesAsync(
+        MonitoredFolder folder,
+        TriggerContext context,
+        IReadOnlyList<RuleDefinition> rules,
+        Func<RuleDefinition, FileSystemEntryContext, bool, CancellationToken, Task> handleItem,
+        bool trackActivity,
+        CancellationToken cancellationToken)
+    {
+        var items = _folderSourceService.EnumerateItems(folder, context).ToList();
+        var stoppedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var rule in rules)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            using var ruleScope = trackActivity ? _activityService.BeginRule(folder.Id, rule.Id) : null;
+            var configuration = TriggerConfiguration.Parse(rule.TriggerConfig);
+            foreach (var item in items)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var included = item.ItemKind == FileSystemItemKind.Directory ? configuration.IncludeDirectories : configuration.IncludeFiles;
+                if (!included || stoppedPaths.Contains(item.FullPath))
+                {
+                    continue;
+                }
+
+                var matched = await MatchesAsync(rule, item, cancellationToken);
+                await handleItem(rule, item, matched, cancellationToken);
+                if (matched && rule.StopProcessingOnMatch)
+                {
+                    stoppedPaths.Add(item.FullPath);
+                }
+            }
+
+            if (trackActivity)
+            {
+                await _runtimeStateService.TouchCompletedAsync(folder.Id, rule.Id, null, cancellationToken);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Every top-level When group must be true and no top-level Except group may be true; an empty
+    /// Except group excludes nothing.
+    /// </summary>
+    private async Task<bool> MatchesAsync(RuleDefinition rule, FileSystemEntryContext item, CancellationToken cancellationToken)
+    {
+        foreach (var group in rule.ConditionGroups.Where(x => x.ParentGroupId is null).OrderBy(x => x.SortOrder))
+        {
+            if (group.GroupRole == RuleGroupRole.Except)
+            {
+                if ((group.Conditions.Count > 0 || group.Children.Count > 0) && await _conditionEvaluator.EvaluateGroupAsync(group, item, cancellationToken))
+                {
+                    return false;
+                }
+            }
+            else if (!await _conditionEvaluator.EvaluateGroupAsync(group, item, cancellationToken))
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Runs the actions in SortOrder. A ZipWorkspacePipeline action runs the actions after it on
+    /// the unpacked files itself (the executor reads them from the rule), so the engine stops there
+    /// instead of running them again on the archive.
+    /// </summary>
+    private async Task<ExecutionStatus> RunActionsAsync(RuleDefinition rule, FileSystemEntryContext item, bool dryRun, List<string> details, CancellationToken cancellationToken)
+    {
+        var statuses = new List<ExecutionStatus>();
+        foreach (var action in EffectiveActions(rule))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            ActionExecutionResult actionResult;
+            try
+            {
+                actionResult = await _actionExecutor.ExecuteAsync(rule, action, item, dryRun, cancellationToken);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                _logger.LogError(exception, "Action {Action} failed for {Path}", action.ActionType, item.FullPath);
+                actionResult = ActionExecutionResult.Failed(exception.Message);
+            }
+
+            statuses.Add(actionResult.Status);
+            details.Add($"{DescribeAction(action)}: {actionResult.Details}");
+        }
+
+        return statuses.Count == 0 ? ExecutionStatus.Skipped : CombineStatuses(statuses);
+    }
+
+    private static IEnumerable<RuleAction> EffectiveActions(RuleDefinition rule)
+    {
+        foreach (var action in rule.Actions.OrderBy(x => x.SortOrder))
+        {
+            yield return action;
+            if (action.ActionType == RuleActionType.ZipWorkspacePipeline)
+            {
+                yield break;
+            }
+        }
+    }
+
+    private static string DescribeAction(RuleAction action) => action.ActionType.ToString();
+
+    /// <summary>
+    /// Skipped results do not count; all failed gives Failed, failed beside succeeded or partial
+    /// gives Partial, anything else Succeeded.
+    /// </summary>
+    private static ExecutionStatus CombineStatuses(IReadOnlyCollection<ExecutionStatus> statuses)
+    {
+        var counted = statuses.Where(x => x != ExecutionStatus.Skipped).ToList();
+        if (counted.Count == 0)
+        {
+            return statuses.Count == 0 ? ExecutionStatus.Succeeded : ExecutionStatus.Skipped;
+        }
+
+        if (counted.All(x => x == ExecutionStatus.Failed))
+        {
+            return ExecutionStatus.Failed;
+        }
+
+        return counted.Any(x => x is ExecutionStatus.Failed or ExecutionStatus.Partial) ? ExecutionStatus.Partial : ExecutionStatus.Succeeded;
+    }
+}
