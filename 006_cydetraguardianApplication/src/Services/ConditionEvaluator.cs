@@ -23,8 +23,8 @@ public sealed class ConditionEvaluator : IConditionEvaluator
     }
 
     /// <summary>
-    /// Evaluates a group against one entry. A null group counts as a match. An empty And group is
-    /// true, an empty Or group is false, and an empty Not group is true because no result is true.
+    /// Evaluates a group against one entry. A null group counts as a match. An empty All group is
+    /// true, an empty Any group is false, and an empty None group is true because no result is true.
     /// Any other operator yields false.
     /// </summary>
     public async Task<bool> EvaluateGroupAsync(RuleConditionGroup? group, FileSystemEntryContext item, CancellationToken cancellationToken = default)

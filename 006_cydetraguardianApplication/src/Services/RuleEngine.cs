@@ -52,36 +52,11 @@ public sealed class RuleEngine : IRuleEngine
         using var folderScope = _activityService.BeginFolder(folder.Id);
         var job = await _journalService.CreateJobAsync(folder, triggerContext, cancellationToken);
         var result = new RuleExecutionResult { JobId = job.Id };
-        var affectedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var statuses = new List<ExecutionStatus>();
+        var run = new RunState(job.Id, dryRun, result.Items);
         try
         {
-            await RunRulesAsync(folder, triggerContext, rules, async (rule, item, matched, ct) =>
-            {
-                var preview = new PreviewItem { Path = item.FullPath, RuleName = rule.Name, Matched = matched };
-                var status = ExecutionStatus.Skipped;
-                if (matched)
-                {
-                    using var itemScope = _activityService.BeginItem(folder.Id, rule.Id, item.FullPath);
-                    status = await RunActionsAsync(rule, item, dryRun, preview.PlannedActions, ct);
-                    affectedPaths.Add(item.FullPath);
-                    statuses.Add(status);
-                }
-
-                preview.Status = status.ToString();
-                result.Items.Add(preview);
-                await _journalService.AppendItemAsync(job.Id, new ExecutionItem
-                {
-                    ExecutionJobId = job.Id,
-                    Path = item.FullPath,
-                    RuleName = rule.Name,
-                    Matched = matched,
-                    Status = status,
-                    Details = string.Join(Environment.NewLine, preview.PlannedActions)
-                }, ct);
-            }, trackActivity: true, cancellationToken);
-
-            await _journalService.CompleteJobAsync(job.Id, CombineStatuses(statuses), null, affectedPaths.Count, cancellationToken);
+            await RunRulesAsync(folder, triggerContext, rules, run, cancellationToken);
+            await _journalService.CompleteJobAsync(job.Id, CombineStatuses(run.Statuses), null, run.AffectedPaths.Count, cancellationToken);
         }
         catch (Exception exception)
         {
@@ -91,7 +66,7 @@ public sealed class RuleEngine : IRuleEngine
                 _logger.LogError(exception, "Rule execution failed for folder {Folder}", folder.DisplayName);
             }
 
-            await _journalService.CompleteJobAsync(job.Id, ExecutionStatus.Failed, canceled ? "Canceled" : exception.Message, affectedPaths.Count, CancellationToken.None);
+            await _journalService.CompleteJobAsync(job.Id, ExecutionStatus.Failed, canceled ? "Canceled" : exception.Message, run.AffectedPaths.Count, CancellationToken.None);
             throw;
         }
 
@@ -100,50 +75,35 @@ public sealed class RuleEngine : IRuleEngine
 
     /// <summary>
     /// Matches every active rule of the folder against its items and lists the actions that would
-    /// run, without running actions, touching runtime state or writing a job.
+    /// run, without running actions, showing activity, touching runtime state or writing a job.
     /// </summary>
     public async Task<PreviewResult> PreviewFolderAsync(MonitoredFolder folder, CancellationToken cancellationToken = default)
     {
         var context = new TriggerContext { TriggerType = TriggerType.Manual, TriggerSource = TriggerSource.Preview };
-        var items = new List<PreviewItem>();
-        await RunRulesAsync(folder, context, SelectRules(folder, context), (rule, item, matched, _) =>
-        {
-            var preview = new PreviewItem { Path = item.FullPath, RuleName = rule.Name, Matched = matched, Status = matched ? "Planned" : "NotMatched" };
-            if (matched)
-            {
-                preview.PlannedActions.AddRange(EffectiveActions(rule).Select(DescribeAction));
-            }
-
-            items.Add(preview);
-            return Task.CompletedTask;
-        }, trackActivity: false, cancellationToken);
-
-        return new PreviewResult { Items = items };
+        var run = new RunState(null, true, []);
+        await RunRulesAsync(folder, context, SelectRules(folder, context), run, cancellationToken);
+        return new PreviewResult { Items = run.Items };
     }
 
     private List<RuleDefinition> SelectRules(MonitoredFolder folder, TriggerContext context)
         => folder.Rules.Where(rule => _triggerEvaluator.ShouldTrigger(rule, context)).OrderBy(rule => rule.Priority).ToList();
 
     /// <summary>
-    /// Walks rules outside and items inside; the items are enumerated once, so actions of an
-    /// earlier rule do not widen an event run into a folder scan. An item matched by a rule with
-    /// StopProcessingOnMatch is not offered to later rules.
+    /// Walks rules outside and items inside. The items are enumerated once, so an earlier rule that
+    /// moves the trigger path does not widen an event run into a folder scan. An item matched by a
+    /// rule with StopProcessingOnMatch is not offered to later rules.
     /// </summary>
-    private async Task RunRulesAsync(
-        MonitoredFolder folder,
-        TriggerContext context,
-        IReadOnlyList<RuleDefinition> rules,
-        Func<RuleDefinition, FileSystemEntryContext, bool, CancellationToken, Task> handleItem,
-        bool trackActivity,
-        CancellationToken cancellationToken)
+    private async Task RunRulesAsync(MonitoredFolder folder, TriggerContext context, IReadOnlyList<RuleDefinition> rules, RunState run, CancellationToken cancellationToken)
     {
+        var preview = run.JobId is null;
         var items = _folderSourceService.EnumerateItems(folder, context).ToList();
         var stoppedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var rule in rules)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            using var ruleScope = trackActivity ? _activityService.BeginRule(folder.Id, rule.Id) : null;
+            using var ruleScope = preview ? null : _activityService.BeginRule(folder.Id, rule.Id);
             var configuration = TriggerConfiguration.Parse(rule.TriggerConfig);
+            var ruleStatuses = new List<ExecutionStatus>();
             foreach (var item in items)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -154,16 +114,46 @@ public sealed class RuleEngine : IRuleEngine
                 }
 
                 var matched = await MatchesAsync(rule, item, cancellationToken);
-                await handleItem(rule, item, matched, cancellationToken);
+                var previewItem = new PreviewItem { Path = item.FullPath, RuleName = rule.Name, Matched = matched };
+                var status = ExecutionStatus.Skipped;
+                if (matched && preview)
+                {
+                    status = ExecutionStatus.Pending;
+                    previewItem.PlannedActions.AddRange(EffectiveActions(rule).Select(x => x.ActionType.ToString()));
+                }
+                else if (matched)
+                {
+                    using var itemScope = _activityService.BeginItem(folder.Id, rule.Id, item.FullPath);
+                    status = await RunActionsAsync(rule, item, run.DryRun, previewItem.PlannedActions, cancellationToken);
+                    ruleStatuses.Add(status);
+                    run.AffectedPaths.Add(item.FullPath);
+                }
+
                 if (matched && rule.StopProcessingOnMatch)
                 {
                     stoppedPaths.Add(item.FullPath);
                 }
+
+                previewItem.Status = status.ToString();
+                run.Items.Add(previewItem);
+                if (run.JobId is { } jobId)
+                {
+                    await _journalService.AppendItemAsync(jobId, new ExecutionItem
+                    {
+                        ExecutionJobId = jobId,
+                        Path = item.FullPath,
+                        RuleName = rule.Name,
+                        Matched = matched,
+                        Status = status,
+                        Details = string.Join(Environment.NewLine, previewItem.PlannedActions)
+                    }, cancellationToken);
+                }
             }
 
-            if (trackActivity)
+            run.Statuses.AddRange(ruleStatuses);
+            if (!run.DryRun)
             {
-                await _runtimeStateService.TouchCompletedAsync(folder.Id, rule.Id, null, cancellationToken);
+                await _runtimeStateService.TouchCompletedAsync(folder.Id, rule.Id, CombineStatuses(ruleStatuses).ToString(), cancellationToken);
             }
         }
     }
@@ -215,7 +205,7 @@ public sealed class RuleEngine : IRuleEngine
             }
 
             statuses.Add(actionResult.Status);
-            details.Add($"{DescribeAction(action)}: {actionResult.Details}");
+            details.Add($"{action.ActionType}: {actionResult.Details}");
         }
 
         return statuses.Count == 0 ? ExecutionStatus.Skipped : CombineStatuses(statuses);
@@ -232,8 +222,6 @@ public sealed class RuleEngine : IRuleEngine
             }
         }
     }
-
-    private static string DescribeAction(RuleAction action) => action.ActionType.ToString();
 
     /// <summary>
     /// Skipped results do not count; all failed gives Failed, failed beside succeeded or partial
@@ -253,5 +241,14 @@ public sealed class RuleEngine : IRuleEngine
         }
 
         return counted.Any(x => x is ExecutionStatus.Failed or ExecutionStatus.Partial) ? ExecutionStatus.Partial : ExecutionStatus.Succeeded;
+    }
+
+    /// <summary>
+    /// Per-run state; JobId null marks a preview, which runs no actions.
+    /// </summary>
+    private sealed record RunState(Guid? JobId, bool DryRun, List<PreviewItem> Items)
+    {
+        public HashSet<string> AffectedPaths { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public List<ExecutionStatus> Statuses { get; } = [];
     }
 }
