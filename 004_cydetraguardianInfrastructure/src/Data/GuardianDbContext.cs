@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using cydetra.guardian.Domain.Entities;
 
 namespace cydetra.guardian.Infrastructure.Data;
@@ -28,6 +29,11 @@ public sealed class GuardianDbContext(DbContextOptions<GuardianDbContext> option
     public DbSet<RuleRuntimeState> RuleRuntimeStates => Set<RuleRuntimeState>();
 
     public DbSet<AppSetting> AppSettings => Set<AppSetting>();
+
+    // SQLite can neither order nor compare DateTimeOffset stored as text, so it is stored as a
+    // number that sorts like the (UTC) time.
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        => configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetToBinaryConverter>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using cydetra.guardian.Domain.Entities;
 
 namespace cydetra.guardian.Infrastructure.Data;
@@ -12,6 +13,11 @@ public sealed class HistoryDbContext(DbContextOptions<HistoryDbContext> options)
     public DbSet<ExecutionJob> ExecutionJobs => Set<ExecutionJob>();
 
     public DbSet<ExecutionItem> ExecutionItems => Set<ExecutionItem>();
+
+    // SQLite can neither order nor compare DateTimeOffset stored as text, so it is stored as a
+    // number that sorts like the (UTC) time.
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        => configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetToBinaryConverter>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

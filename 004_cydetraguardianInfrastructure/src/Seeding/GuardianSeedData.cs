@@ -41,7 +41,7 @@ public static class GuardianSeedData
             DisplayName = "Rechnungen Eingang",
             PhysicalPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             IncludeSubfolders = true,
-            MonitoringMode = MonitoringMode.UntilStable,
+            MonitoringMode = MonitoringMode.Watcher,
             Notes = "Seed: Eingangsordner fuer Dokumente."
         };
 
@@ -50,7 +50,7 @@ public static class GuardianSeedData
             DisplayName = "Archiv Dropzone",
             PhysicalPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             IncludeSubfolders = false,
-            MonitoringMode = MonitoringMode.Realtime,
+            MonitoringMode = MonitoringMode.Watcher,
             Notes = "Seed: ZIP-Dropzone."
         };
 
@@ -88,7 +88,7 @@ public static class GuardianSeedData
             MonitoredFolderId = folderId,
             Name = "PDF nach Jahr sortieren",
             Priority = 10,
-            TriggerType = TriggerType.FileSystem,
+            TriggerType = TriggerType.FileCreated,
             TriggerConfig = JsonSerializer.Serialize(new Application.Models.TriggerConfiguration())
         };
 
@@ -97,7 +97,7 @@ public static class GuardianSeedData
         var rootGroup = new RuleConditionGroup
         {
             RuleDefinitionId = rule.Id,
-            GroupRole = RuleGroupRole.RuleRoot,
+            GroupRole = RuleGroupRole.When,
             GroupOperator = ConditionGroupOperator.All,
             Name = "Wenn"
         };
@@ -105,8 +105,8 @@ public static class GuardianSeedData
         rootGroup.Conditions.Add(new RuleCondition
         {
             RuleConditionGroupId = rootGroup.Id,
-            ConditionType = ConditionType.FileExtension,
-            Operator = ConditionOperator.Is,
+            ConditionType = ConditionType.Extension,
+            Operator = ConditionOperator.Equals,
             Value = ".pdf"
         });
 
@@ -114,7 +114,7 @@ public static class GuardianSeedData
         rule.Actions.Add(new RuleAction
         {
             RuleDefinitionId = rule.Id,
-            ActionType = RuleActionType.MoveFile,
+            ActionType = RuleActionType.Move,
             ConfigurationJson = "{\"FolderPattern\":\"{yyyy}\"}"
         });
 
@@ -136,7 +136,7 @@ public static class GuardianSeedData
         var rootGroup = new RuleConditionGroup
         {
             RuleDefinitionId = rule.Id,
-            GroupRole = RuleGroupRole.RuleRoot,
+            GroupRole = RuleGroupRole.When,
             GroupOperator = ConditionGroupOperator.All,
             Name = "Wenn"
         };
@@ -170,14 +170,14 @@ public static class GuardianSeedData
             Name = "ZIP automatisch entpacken",
             Priority = 5,
             StopProcessingOnMatch = true,
-            TriggerType = TriggerType.FileSystem,
+            TriggerType = TriggerType.FileCreated,
             TriggerConfig = JsonSerializer.Serialize(new Application.Models.TriggerConfiguration())
         };
 
         var rootGroup = new RuleConditionGroup
         {
             RuleDefinitionId = rule.Id,
-            GroupRole = RuleGroupRole.RuleRoot,
+            GroupRole = RuleGroupRole.When,
             GroupOperator = ConditionGroupOperator.All,
             Name = "Wenn"
         };
@@ -186,15 +186,15 @@ public static class GuardianSeedData
         {
             RuleConditionGroupId = rootGroup.Id,
             ConditionType = ConditionType.ArchiveType,
-            Operator = ConditionOperator.Equals,
-            Value = "zip"
+            Operator = ConditionOperator.IsTrue,
+            SecondaryValue = "zip"
         });
 
         rule.ConditionGroups.Add(rootGroup);
         rule.Actions.Add(new RuleAction
         {
             RuleDefinitionId = rule.Id,
-            ActionType = RuleActionType.ExtractArchive,
+            ActionType = RuleActionType.ExtractZip,
             ConfigurationJson = "{\"DestinationPath\":\"Extracted\"}"
         });
 

@@ -5,6 +5,7 @@ using cydetra.guardian.Application.Models;
 using cydetra.guardian.Domain.Entities;
 using cydetra.guardian.Infrastructure.Configuration;
 using cydetra.guardian.Infrastructure.Data;
+using SharpCompress.Archives;
 using System.Formats.Tar;
 using System.IO.Compression;
 

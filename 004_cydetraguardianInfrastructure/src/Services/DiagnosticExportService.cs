@@ -134,9 +134,19 @@ public sealed class DiagnosticExportService : IDiagnosticExportService
                             group.Id,
                             group.GroupRole,
                             group.GroupOperator,
-                            Conditions = group.Conditions.OrderBy(condition => condition.SortOrder),
+                            Conditions = group.Conditions.OrderBy(condition => condition.SortOrder).Select(condition => new
+                            {
+                                condition.Id,
+                                condition.ConditionType,
+                                condition.Operator,
+                                condition.Value,
+                                condition.SecondaryValue,
+                                condition.IgnoreCase,
+                                condition.SortOrder,
+                            }),
                         }),
-                    Actions = rule.Actions.OrderBy(action => action.SortOrder),
+                    Actions = rule.Actions.OrderBy(action => action.SortOrder)
+                        .Select(action => new { action.Id, action.ActionType, action.SortOrder, action.ConfigurationJson }),
                 }),
         });
 

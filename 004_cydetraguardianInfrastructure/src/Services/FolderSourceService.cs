@@ -54,12 +54,12 @@ public sealed class FolderSourceService : IFolderSourceService
     }
 
     /// <summary>
-    /// WholeFolder accepts anything under the root, ignoring include and exclude patterns; other
+    /// PhysicalFolder accepts anything under the root, ignoring include and exclude patterns; other
     /// kinds must pass both the root check and the glob.
     /// </summary>
     public bool MatchesFolderSource(MonitoredFolder folder, string path)
     {
-        if (folder.SourceKind == FolderSourceKind.WholeFolder)
+        if (folder.SourceKind == FolderSourceKind.PhysicalFolder)
         {
             return IsWithinRoot(folder, path);
         }

@@ -87,7 +87,7 @@ public sealed class JavaScriptActionService(
                 "toast" => await NotifyAsync(command.Title, command.Message, toast: true, cancellationToken),
                 "log" => ActionExecutionResult.Succeeded(command.Message ?? "JavaScript"),
                 "createzip" => await CreateZipAsync(item.FullPath, command.DestinationPath ?? item.DirectoryPath, cancellationToken),
-                "extractzip" => await ExtractZipAsync(item.FullPath, command.DestinationPath ?? item.DirectoryPath, cancellationToken),
+                "extractzip" => await ExtractZipAsync(item.FullPath, command.DestinationPath ?? Path.Combine(item.DirectoryPath, Path.GetFileNameWithoutExtension(item.Name)), cancellationToken),
                 _ => ActionExecutionResult.Skipped($"JavaScript -> {command.Action}")
             };
         }
@@ -255,12 +255,27 @@ public sealed class JavaScriptActionService(
     private async Task<ActionExecutionResult> SafeDeleteAsync(string path, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // Deleted items are grouped in a recycle subfolder per UTC day, such as 20240131.
-        var targetDirectory = Path.Combine(paths.RecycleBinPath, DateTime.UtcNow.ToString("yyyyMMdd"));
-        Directory.CreateDirectory(targetDirectory);
-        var targetPath = GetUniquePath(Path.Combine(targetDirectory, Path.GetFileName(path)));
         // If the path is gone, nothing moves but the notification and success result are still
         // produced.
+        var targetPath = MoveToRecycleBin(paths.RecycleBinPath, path, dryRun: false);
+        await notificationService.NotifyAsync("Notification_Title", "Notification_SafeDelete", NotificationSeverity.Info, cancellationToken);
+        return ActionExecutionResult.Succeeded($"JavaScript SafeDelete -> {targetPath}", targetPath);
+    }
+
+    /// <summary>
+    /// Deleted items are grouped in a recycle subfolder per UTC day, such as 20240131; with dryRun
+    /// only the target path is worked out. Also used by ActionExecutor.
+    /// </summary>
+    internal static string MoveToRecycleBin(string recycleBinPath, string path, bool dryRun)
+    {
+        var targetDirectory = Path.Combine(recycleBinPath, DateTime.UtcNow.ToString("yyyyMMdd"));
+        var targetPath = GetUniquePath(Path.Combine(targetDirectory, Path.GetFileName(path)));
+        if (dryRun)
+        {
+            return targetPath;
+        }
+
+        Directory.CreateDirectory(targetDirectory);
         if (File.Exists(path))
         {
             File.Move(path, targetPath);
@@ -270,8 +285,7 @@ public sealed class JavaScriptActionService(
             Directory.Move(path, targetPath);
         }
 
-        await notificationService.NotifyAsync("Notification_Title", "Notification_SafeDelete", NotificationSeverity.Info, cancellationToken);
-        return ActionExecutionResult.Succeeded($"JavaScript SafeDelete -> {targetPath}", targetPath);
+        return targetPath;
     }
 
     private static Task<ActionExecutionResult> RenameAsync(string sourcePath, string renamePattern, CancellationToken cancellationToken)
@@ -390,9 +404,10 @@ public sealed class JavaScriptActionService(
 
     /// <summary>
     /// Appends _1, _2 and so on before the extension until neither a file nor a folder has the
-    /// name: a.txt becomes a_1.txt. The check and the later move are separate steps.
+    /// name: a.txt becomes a_1.txt. The check and the later move are separate steps. The path
+    /// helpers below are shared with ActionExecutor.
     /// </summary>
-    private static string GetUniquePath(string path)
+    internal static string GetUniquePath(string path)
     {
         if (!File.Exists(path) && !Directory.Exists(path))
         {
@@ -415,18 +430,18 @@ public sealed class JavaScriptActionService(
         }
     }
 
-    private static bool AreSamePath(string left, string right)
+    internal static bool AreSamePath(string left, string right)
         => string.Equals(
             Path.GetFullPath(left).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
             Path.GetFullPath(right).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
             StringComparison.OrdinalIgnoreCase);
 
-    private static bool SourceExists(FileSystemEntryContext item)
+    internal static bool SourceExists(FileSystemEntryContext item)
         => item.ItemKind == FileSystemItemKind.Directory
             ? Directory.Exists(item.FullPath)
             : File.Exists(item.FullPath);
 
-    private static bool IsPathDescendantOrSame(string path, string rootPath)
+    internal static bool IsPathDescendantOrSame(string path, string rootPath)
     {
         var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var fullRoot = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -434,7 +449,7 @@ public sealed class JavaScriptActionService(
             || fullPath.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string NormalizeRelativeDirectory(string path)
+    internal static string NormalizeRelativeDirectory(string path)
     {
         var normalized = (path ?? string.Empty)
             .Replace('\\', '/')

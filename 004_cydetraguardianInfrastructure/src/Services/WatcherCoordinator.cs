@@ -89,7 +89,7 @@ public sealed class WatcherCoordinator : IWatcherCoordinator, IAsyncDisposable
             // watcher until a later refresh.
             foreach (var folder in folders.Where(x =>
                 Directory.Exists(x.PhysicalPath) &&
-                (x.MonitoringMode == MonitoringMode.WatcherOnly || x.MonitoringMode == MonitoringMode.Hybrid)))
+                (x.MonitoringMode == MonitoringMode.Watcher || x.MonitoringMode == MonitoringMode.Hybrid)))
             {
                 // The lambdas below capture this folder instance, which is loaded without
                 // tracking. Rule edits only reach a watcher after RefreshAsync rebuilds it.
@@ -335,7 +335,7 @@ public sealed class WatcherCoordinator : IWatcherCoordinator, IAsyncDisposable
                     await _ruleEngine.ExecuteFolderAsync(folder, new TriggerContext
                     {
                         TriggerType = TriggerType.Interval,
-                        TriggerSource = TriggerSource.IntervalTimer,
+                        TriggerSource = TriggerSource.Interval,
                         TargetRuleId = rule.Id,
                         OccurredUtc = now
                     }, false, cancellationToken);
@@ -344,13 +344,13 @@ public sealed class WatcherCoordinator : IWatcherCoordinator, IAsyncDisposable
                 continue;
             }
 
-            if (rule.TriggerType == TriggerType.DailyTime && IsDailyDue(config.DailyTime, runtime.LastTriggeredUtc, now))
+            if (rule.TriggerType == TriggerType.TimePoint && IsDailyDue(config.DailyTime, runtime.LastTriggeredUtc, now))
             {
                 await _runtimeStateService.TouchTriggeredAsync(folder.Id, rule.Id, "TimePoint", cancellationToken);
                 await _ruleEngine.ExecuteFolderAsync(folder, new TriggerContext
                 {
-                    TriggerType = TriggerType.DailyTime,
-                    TriggerSource = TriggerSource.TimePoint,
+                    TriggerType = TriggerType.TimePoint,
+                    TriggerSource = TriggerSource.Scheduled,
                     TargetRuleId = rule.Id,
                     OccurredUtc = now
                 }, false, cancellationToken);
@@ -366,11 +366,11 @@ public sealed class WatcherCoordinator : IWatcherCoordinator, IAsyncDisposable
         triggerType switch
         {
             TriggerType.FileCreated or TriggerType.FileChanged or TriggerType.FileRenamed =>
-                monitoringMode is MonitoringMode.WatcherOnly or MonitoringMode.Hybrid,
+                monitoringMode is MonitoringMode.Watcher or MonitoringMode.Hybrid,
             TriggerType.Interval =>
-                monitoringMode is MonitoringMode.SchedulerOnly or MonitoringMode.Hybrid,
-            TriggerType.DailyTime =>
-                monitoringMode is MonitoringMode.TimePointOnly or MonitoringMode.Hybrid,
+                monitoringMode is MonitoringMode.Interval or MonitoringMode.Hybrid,
+            TriggerType.TimePoint =>
+                monitoringMode is MonitoringMode.Scheduled or MonitoringMode.Hybrid,
             TriggerType.AppStart or TriggerType.Manual => true,
             _ => false
         };
