@@ -108,11 +108,11 @@ public partial class App : System.Windows.Application
         try
         {
             var licenseConfig = new License.Client.LicenseManagerConfig(
-                productId: "GUAR1",
-                productLicenseSection: "RSKGUARDIAN",
-                defaultDefaultCompanyPath: "vendor.example",
-                uiLanguage: settings.LanguageCode,
-                agentBaseUrl: "https://operations.vendor.example");
+                appKey: "GUAR1",
+                appConfigFolderName: "RSKGUARDIAN",
+                companyFolder: "vendor.example",
+                languageCode: settings.LanguageCode,
+                licenseServerUrl: "https://operations.vendor.example");
             if (!License.Client.LicenseManager.EnsureLicensedOrTrial(licenseConfig, trialDays: 7))
             {
                 Shutdown();
@@ -346,7 +346,8 @@ public partial class App : System.Windows.Application
             await GetRequiredService<IExecutionJournalService>().InitializeAsync().ConfigureAwait(false);
             LogStartupStep("History database initialized", startupStopwatch);
 
-            await mainWindow.EnsureInitializedAsync().ConfigureAwait(false);
+            // The window's initialization yields on its dispatcher, so it is started on the UI thread.
+            await Dispatcher.InvokeAsync(mainWindow.EnsureInitializedAsync).Task.Unwrap().ConfigureAwait(false);
             LogStartupStep("Main window data loaded", startupStopwatch);
 
             var licenseReady = await GetRequiredService<ILicenseService>().EnsureReadyAsync(settings).ConfigureAwait(false);

@@ -65,10 +65,17 @@ public class TextEditor : Control
     public IHighlightingDefinition? SyntaxHighlighting { get; set; }
 
     /// <summary>
-    /// Scrolls the 1-based line into view; the column is not needed, as lines are not wrapped
-    /// and the caret keeps its horizontal position visible.
+    /// Scrolls the 1-based line into view; the column is not needed, as the caret keeps its
+    /// horizontal position visible. Before the box has laid out its lines there is nothing to scroll.
     /// </summary>
-    public void ScrollTo(int line, int column) => _textBox.ScrollToLine(Math.Max(0, line - 1));
+    public void ScrollTo(int line, int column)
+    {
+        var index = Math.Max(0, line - 1);
+        if (index < _textBox.LineCount)
+        {
+            _textBox.ScrollToLine(index);
+        }
+    }
 
     protected override int VisualChildrenCount => 1;
 

@@ -1,12 +1,15 @@
-using System.ComponentModel;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using License.Client;
 using cydetra.Controls.CydetraWindowNS;
+using cydetra.guardian.Constants;
 
 namespace cydetra.guardian.Dialogs;
+
+// Inside cydetra.guardian the name Application is the rule-engine namespace; this file means WPF's.
+using Application = System.Windows.Application;
 
 /// <summary>
 /// Code-Behind für den Info-Dialog
@@ -104,7 +107,7 @@ public partial class AboutWindow : CydetraDlgWindow
 
         var config = new LicenseManagerConfig(
             "GUAR1",
-            "YOUR_APP_KEY_ID",
+            LicenseConstants.AppConfigFolderName,
             "vendor.example",
             "de",
             "https://operations.vendor.example");
@@ -177,7 +180,7 @@ public partial class AboutWindow : CydetraDlgWindow
     {
         var config = new LicenseManagerConfig(
             "GUAR1",
-            "YOUR_APP_KEY_ID",
+            LicenseConstants.AppConfigFolderName,
             "vendor.example",
             "de",
             "https://operations.vendor.example");
@@ -213,9 +216,9 @@ public partial class AboutWindow : CydetraDlgWindow
                 var verificationResult = verifier.VerifyLicense(
                     licenseInfo.LicenseKey,
                     licenseInfo.Email,
-                    useOnlineValidation: true,
-                    baseUrl: config.LicenseServerUrl,
-                    apiKey: config.ApiKey);
+                    onlineCheck: true,
+                    licenseServerUrl: config.LicenseServerUrl,
+                    licenseServerApiKey: config.ApiKey);
 
                 // The state reported by the verifier is copied into the licence before it is
                 // saved. The stored counts later serve as the offline fallback in LoadLicenseInfo.
@@ -330,7 +333,7 @@ public partial class AboutWindow : CydetraDlgWindow
     {
         var config = new LicenseManagerConfig(
             "GUAR1",
-            "YOUR_APP_KEY_ID",
+            LicenseConstants.AppConfigFolderName,
             "vendor.example",
             "de",
             "https://operations.vendor.example");

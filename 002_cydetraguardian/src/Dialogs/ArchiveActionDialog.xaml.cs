@@ -18,14 +18,14 @@ public partial class ArchiveActionDialog : CydetraDlgWindow
     {
         InitializeComponent();
 
-        // The view model starts on CreateBackup when no action is passed; the combo below offers
-        // only the three archive types.
-        _viewModel = new ActionDialogViewModel(RuleActionType.CreateBackup, action);
+        // The view model starts on Copy (a copy into the backup directory) when no action is
+        // passed; the combo below offers only the three archive types.
+        _viewModel = new ActionDialogViewModel(RuleActionType.Copy, action);
         DataContext = _viewModel;
         ArchiveActionTypeCombo.ItemsSource = _viewModel.ActionTypes
-            .Where(x => x.Value is RuleActionType.CreateBackup
-                or RuleActionType.Zip
-                or RuleActionType.CreateBackupAndZip)
+            .Where(x => x.Value is RuleActionType.Copy
+                or RuleActionType.CreateZip
+                or RuleActionType.ZipWorkspacePipeline)
             .ToList();
         // Raise the type-change notification once the filtered list is set, so type-dependent
         // fields match the starting type.

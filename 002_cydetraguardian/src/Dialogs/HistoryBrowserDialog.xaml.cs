@@ -46,6 +46,12 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
         Loaded += HistoryBrowserDialog_Loaded;
     }
 
+    private async void HistoryBrowserDialog_Loaded(object sender, RoutedEventArgs e)
+    {
+        // The first page is loaded once the dialog is shown, with the filters at "all".
+        await ReloadForFilterAsync();
+    }
+
     private void Filter_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // SelectionChanged fires while BuildFilterCombos sets SelectedIndex in the constructor;

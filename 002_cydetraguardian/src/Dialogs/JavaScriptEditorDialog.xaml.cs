@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using cydetra.Controls.CydetraWindowNS;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 
 namespace cydetra.guardian.Dialogs;
 

@@ -46,17 +46,17 @@ namespace cydetra.guardian.Helpers
 
             var conditionType = GetEnumText(condition.ConditionType);
             var @operator = GetEnumText(condition.Operator);
-            // ItemType values that parse as a FileSystemItemKind, ignoring case, are shown
+            // ItemKind values that parse as a FileSystemItemKind, ignoring case, are shown
             // localized; anything else is shown raw.
-            var value = condition.ConditionType == ConditionType.ItemType &&
+            var value = condition.ConditionType == ConditionType.ItemKind &&
                         Enum.TryParse<FileSystemItemKind>(condition.Value, true, out var itemKind)
                             ? GetEnumText(itemKind)
                             : condition.Value ?? string.Empty;
 
-            // An archive format regex condition lists its selected catalog formats; if none parse,
-            // it falls through to the generic summary.
-            if (condition.ConditionType == ConditionType.ArchiveFormat
-                && condition.Operator == ConditionOperator.Regex)
+            // An archive type IsTrue condition (the condition dialog's format selection) lists its
+            // selected catalog formats; if none parse, it falls through to the generic summary.
+            if (condition.ConditionType == ConditionType.ArchiveType
+                && condition.Operator == ConditionOperator.IsTrue)
             {
                 var catalogKeys = ArchiveFormatCatalog.ParseSelection(condition.SecondaryValue);
                 var labels = catalogKeys
@@ -68,9 +68,9 @@ namespace cydetra.guardian.Helpers
                 }
             }
 
-            // Metadata conditions show both values, e.g. "Type | Op | a - b", but only when the
+            // Between conditions show both values, e.g. "Type | Op | a - b", but only when the
             // second value is not blank.
-            if (condition.Operator == ConditionOperator.Metadata &&
+            if (condition.Operator == ConditionOperator.Between &&
                 !string.IsNullOrWhiteSpace(condition.SecondaryValue))
             {
                 return $"{conditionType} | {@operator} | {value} - {condition.SecondaryValue}";
@@ -94,23 +94,23 @@ namespace cydetra.guardian.Helpers
 
             var detail = action.ActionType switch
             {
-                RuleActionType.MoveFile or RuleActionType.CopyFile or RuleActionType.MoveFolder
+                RuleActionType.Move or RuleActionType.Copy
                     => BuildKeyValue("Lbl_DestinationPath", config.GetValueOrDefault("DestinationPath")),
-                RuleActionType.ZipFile
+                RuleActionType.CreateZip
                     => BuildJoin(
                         BuildKeyValue("Lbl_DestinationPath", config.GetValueOrDefault("DestinationPath")),
                         BuildKeyValue("Lbl_ArchiveNamePattern", config.GetValueOrDefault("ArchiveNamePattern") ?? config.GetValueOrDefault("ZipNamePattern"))),
-                RuleActionType.RenamePattern
+                RuleActionType.Rename
                     => BuildKeyValue("Lbl_RenamePattern", config.GetValueOrDefault("RenamePattern")),
-                RuleActionType.CreateFolderPattern
+                RuleActionType.SortIntoSubfolder
                     => BuildKeyValue("Lbl_FolderPattern", config.GetValueOrDefault("FolderPattern")),
-                RuleActionType.Notification or RuleActionType.ShowNotification
+                RuleActionType.ShowNotification
                     => BuildKeyValue("Lbl_NotificationMessage", config.GetValueOrDefault("Message") ?? config.GetValueOrDefault("MessageKey")),
-                RuleActionType.LogMessage
+                RuleActionType.WriteLog
                     => BuildKeyValue("Lbl_LogMessage", config.GetValueOrDefault("Message")),
-                RuleActionType.BackupFile
+                RuleActionType.ZipWorkspacePipeline
                     => BuildKeyValue("Lbl_BackupDirectory", config.GetValueOrDefault("BackupDirectory")),
-                RuleActionType.JavaScript
+                RuleActionType.RunJavaScript
                     => LocalizationHelper.GetString("Lbl_JavaScriptActionSummary"),
                 _ => string.Empty
             };
@@ -142,15 +142,15 @@ namespace cydetra.guardian.Helpers
                 return string.Empty;
             }
 
-            // Arms are checked in order, so a compatible pairing wins; DryRunTrigger and Startup
-            // count as always available only when no compatible arm matched.
+            // Arms are checked in order, so a compatible pairing wins; Manual and AppStart count
+            // as always available only when no compatible arm matched.
             return mode.Value switch
             {
-                MonitoringMode.RealTime when triggerType is TriggerType.FileCreated or TriggerType.FileModified or TriggerType.FileRenamed => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
-                MonitoringMode.Scheduled when triggerType is TriggerType.Schedule => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
-                MonitoringMode.OnDemand when triggerType is TriggerType.ManualTrigger => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
-                MonitoringMode.Hybrid when triggerType is TriggerType.FileCreated or TriggerType.FileModified or TriggerType.FileRenamed or TriggerType.Schedule or TriggerType.ManualTrigger => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
-                _ when triggerType is TriggerType.DryRunTrigger or TriggerType.Startup => LocalizationHelper.GetString("TriggerModeHint_AlwaysAvailable"),
+                MonitoringMode.Watcher when triggerType is TriggerType.FileCreated or TriggerType.FileChanged or TriggerType.FileRenamed => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
+                MonitoringMode.Interval when triggerType is TriggerType.Interval => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
+                MonitoringMode.Scheduled when triggerType is TriggerType.TimePoint => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
+                MonitoringMode.Hybrid when triggerType is TriggerType.FileCreated or TriggerType.FileChanged or TriggerType.FileRenamed or TriggerType.Interval or TriggerType.TimePoint or TriggerType.Manual => LocalizationHelper.GetString("TriggerModeHint_Compatible"),
+                _ when triggerType is TriggerType.Manual or TriggerType.AppStart => LocalizationHelper.GetString("TriggerModeHint_AlwaysAvailable"),
                 _ => LocalizationHelper.GetString("TriggerModeHint_NotCompatible")
             };
         }

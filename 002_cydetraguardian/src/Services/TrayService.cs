@@ -270,29 +270,29 @@ public sealed class TrayService : ITrayService, IDisposable
             .Count(rule => rule.IsActive && rule.TriggerType == Domain.Enums.TriggerType.Interval);
         var dailyRules = folders
             .SelectMany(folder => folder.Rules)
-            .Count(rule => rule.IsActive && rule.TriggerType == Domain.Enums.TriggerType.DailyTime);
+            .Count(rule => rule.IsActive && rule.TriggerType == Domain.Enums.TriggerType.TimePoint);
 
         return new TrayFlyoutSnapshot(
-            Pause: LocalizationHelper.GetString(_paused ? "Tray_Resume" : "Tray_Pause"),
-            PauseGlyph: _paused ? "\uE768" : "\uE769",
-            Watcher: LocalizationHelper.GetString(_watcherCoordinator.IsRunning
+            PauseResumeText: LocalizationHelper.GetString(_paused ? "Tray_Resume" : "Tray_Pause"),
+            PauseResumeGlyph: _paused ? "\uE768" : "\uE769",
+            WatcherStatusShortText: LocalizationHelper.GetString(_watcherCoordinator.IsRunning
                 ? _watcherCoordinator.IsPaused
                     ? "Watcher_Status_Paused"
                     : "Watcher_Status_Running"
                 : "Watcher_Status_Stopped"),
-            WatcherDetail: $"{LocalizationHelper.GetString("Watcher_Status_Label")}: {LocalizationHelper.GetString(_watcherCoordinator.IsRunning
+            WatcherStatusTooltip: $"{LocalizationHelper.GetString("Watcher_Status_Label")}: {LocalizationHelper.GetString(_watcherCoordinator.IsRunning
                 ? _watcherCoordinator.IsPaused
                     ? "Watcher_Status_Paused"
                     : "Watcher_Status_Running"
                 : "Watcher_Status_Stopped")}",
-            WatchedFolders: watchedFolders.ToString(),
-            WatchedFoldersDetail: string.Format(LocalizationHelper.GetString("StatusBar_WatchedFolders"), watchedFolders),
-            IntervalRules: intervalRules.ToString(),
-            IntervalRulesDetail: string.Format(LocalizationHelper.GetString("StatusBar_IntervalRules"), intervalRules),
-            DailyRules: dailyRules.ToString(),
-            DailyRulesDetail: string.Format(LocalizationHelper.GetString("StatusBar_DailyRules"), dailyRules),
+            WatchedFoldersShortText: watchedFolders.ToString(),
+            WatchedFoldersTooltip: string.Format(LocalizationHelper.GetString("StatusBar_WatchedFolders"), watchedFolders),
+            IntervalRulesShortText: intervalRules.ToString(),
+            IntervalRulesTooltip: string.Format(LocalizationHelper.GetString("StatusBar_IntervalRules"), intervalRules),
+            DailyRulesShortText: dailyRules.ToString(),
+            DailyRulesTooltip: string.Format(LocalizationHelper.GetString("StatusBar_DailyRules"), dailyRules),
             ManualRules: manualRules,
-            Jobs: jobs);
+            RecentHistory: jobs);
     }
 
     private static void PositionFlyoutWindow(System.Windows.Window window)
@@ -318,11 +318,11 @@ public sealed class TrayService : ITrayService, IDisposable
 
     private static List<TrayFlyoutManualRuleItem> LoadManualRulesFromFolders(IReadOnlyList<MonitoredFolder> folders)
     {
-        // Both Manual and DailyTime rules can be run from the tray, sorted by folder name then
+        // Both Manual and TimePoint rules can be run from the tray, sorted by folder name then
         // rule name.
         return folders
             .SelectMany(folder => folder.Rules
-                .Where(rule => rule.IsActive && (rule.TriggerType == TriggerType.Manual || rule.TriggerType == TriggerType.DailyTime))
+                .Where(rule => rule.IsActive && (rule.TriggerType == TriggerType.Manual || rule.TriggerType == TriggerType.TimePoint))
                 .Select(rule => new TrayFlyoutManualRuleItem(
                     folder.Id,
                     folder.DisplayName,
@@ -351,7 +351,7 @@ public sealed class TrayService : ITrayService, IDisposable
                 TriggerType = Domain.Enums.TriggerType.Manual,
                 TriggerSource = Domain.Enums.TriggerSource.Manual,
                 TargetRuleId = ruleId
-            });
+            }, dryRun: false);
         }
         catch (Exception)
         {
@@ -418,7 +418,7 @@ public sealed class TrayService : ITrayService, IDisposable
             .Include(x => x.Rules).ThenInclude(x => x.ConditionGroups).ThenInclude(x => x.Children)
             .Include(x => x.Rules).ThenInclude(x => x.Actions)
             .Include(x => x.Rules).ThenInclude(x => x.RuntimeState)
-            .FirstOrDefaultAsync(x => x.Id == folderId && x.IsActive && x.Rules.Any(rule => rule.Id == ruleId && rule.IsActive && (rule.TriggerType == TriggerType.Manual || rule.TriggerType == TriggerType.DailyTime)));
+            .FirstOrDefaultAsync(x => x.Id == folderId && x.IsActive && x.Rules.Any(rule => rule.Id == ruleId && rule.IsActive && (rule.TriggerType == TriggerType.Manual || rule.TriggerType == TriggerType.TimePoint)));
     }
 
     private static async Task ShowMainWindowAsync()

@@ -115,23 +115,23 @@ public sealed partial class ActionDialogViewModel : ObservableObject
     }
 
     public RuleAction Result { get; }
-    public bool UsesDestinationPath => Result.ActionType is RuleActionType.Copy or RuleActionType.Move or RuleActionType.CreateArchive or RuleActionType.ExtractArchive;
-    public bool UsesDestinationPatternTokens => Result.ActionType is RuleActionType.CreateArchive or RuleActionType.ExtractArchive;
-    public bool UsesArchiveCreateFormatSelector => Result.ActionType is RuleActionType.CreateArchive;
-    public bool UsesArchiveGroupingModeSelector => Result.ActionType is RuleActionType.CreateArchive;
-    public bool UsesConflictModeSelector => Result.ActionType is RuleActionType.Copy or RuleActionType.Move or RuleActionType.Rename or RuleActionType.EnsureFolder;
+    public bool UsesDestinationPath => Result.ActionType is RuleActionType.Copy or RuleActionType.Move or RuleActionType.CreateZip or RuleActionType.ExtractZip;
+    public bool UsesDestinationPatternTokens => Result.ActionType is RuleActionType.CreateZip or RuleActionType.ExtractZip;
+    public bool UsesArchiveCreateFormatSelector => Result.ActionType is RuleActionType.CreateZip;
+    public bool UsesArchiveGroupingModeSelector => Result.ActionType is RuleActionType.CreateZip;
+    public bool UsesConflictModeSelector => Result.ActionType is RuleActionType.Copy or RuleActionType.Move or RuleActionType.Rename or RuleActionType.SortIntoSubfolder;
     public bool UsesIncludeRelativePathToggle => Result.ActionType is RuleActionType.Copy or RuleActionType.Move
-        or RuleActionType.EnsureFolder or RuleActionType.CreateArchive;
+        or RuleActionType.SortIntoSubfolder or RuleActionType.CreateZip;
     public bool UsesRenamePattern => Result.ActionType == RuleActionType.Rename;
-    public bool UsesFolderPattern => Result.ActionType == RuleActionType.EnsureFolder;
-    public bool UsesZipNamePattern => Result.ActionType == RuleActionType.CreateArchive;
-    public bool UsesArchivePipelineInstructions => Result.ActionType == RuleActionType.ArchivePipeline;
-    public bool UsesNotificationEditor => Result.ActionType is RuleActionType.ShowNotification or RuleActionType.ShowDialog;
-    public bool UsesLogMessage => Result.ActionType == RuleActionType.LogMessage;
-    public bool UsesBackupDirectory => Result.ActionType == RuleActionType.ArchivePipeline;
-    public bool UsesJavaScriptEditor => Result.ActionType == RuleActionType.JavaScript;
+    public bool UsesFolderPattern => Result.ActionType == RuleActionType.SortIntoSubfolder;
+    public bool UsesZipNamePattern => Result.ActionType == RuleActionType.CreateZip;
+    public bool UsesArchivePipelineInstructions => Result.ActionType == RuleActionType.ZipWorkspacePipeline;
+    public bool UsesNotificationEditor => Result.ActionType is RuleActionType.ShowNotification or RuleActionType.ShowToastNotification;
+    public bool UsesLogMessage => Result.ActionType == RuleActionType.WriteLog;
+    public bool UsesBackupDirectory => Result.ActionType == RuleActionType.ZipWorkspacePipeline;
+    public bool UsesJavaScriptEditor => Result.ActionType == RuleActionType.RunJavaScript;
     public bool SupportsFolderBrowserForDestination => Result.ActionType is RuleActionType.Copy or RuleActionType.Move
-        or RuleActionType.CreateArchive or RuleActionType.ExtractArchive;
+        or RuleActionType.CreateZip or RuleActionType.ExtractZip;
     /// <summary>
     /// This is always false, so the browse button always shows the folder text.
     /// </summary>
@@ -317,7 +317,7 @@ public sealed partial class ActionDialogViewModel : ObservableObject
             // "Message" feeds three fields: NotificationMessage, and below it LogMessage. Only the
             // notification types fall back to a localized key, so other types keep an empty
             // message when the key is absent.
-            if (Result.ActionType is RuleActionType.ShowNotification or RuleActionType.ShowDialog)
+            if (Result.ActionType is RuleActionType.ShowNotification or RuleActionType.ShowToastNotification)
             {
                 NotificationMessage = config.GetValueOrDefault("Message")
                     ?? LocalizationHelper.GetString(config.GetValueOrDefault("MessageKey") ?? "Notification_Generic");
@@ -338,7 +338,7 @@ public sealed partial class ActionDialogViewModel : ObservableObject
             // format, so "C:\out\report.tar.gz" gives folder "C:\out", pattern "report" and format
             // "tar.gz". It runs after the other fields are set because it overwrites
             // DestinationPath, ZipNamePattern and SelectedArchiveCreateFormat.
-            if (Result.ActionType == RuleActionType.CreateArchive
+            if (Result.ActionType == RuleActionType.CreateZip
                 && string.IsNullOrWhiteSpace(ZipNamePattern)
                 && TryDetectArchiveFormatFromPath(DestinationPath, out var detectedFormat))
             {
@@ -359,8 +359,8 @@ public sealed partial class ActionDialogViewModel : ObservableObject
         {
             RuleActionType.Copy => "ActionDestinationLabel_Copy",
             RuleActionType.Move => "ActionDestinationLabel_Move",
-            RuleActionType.CreateArchive => "ActionDestinationLabel_CreateZip",
-            RuleActionType.ExtractArchive => "ActionDestinationLabel_ExtractZip",
+            RuleActionType.CreateZip => "ActionDestinationLabel_CreateZip",
+            RuleActionType.ExtractZip => "ActionDestinationLabel_ExtractZip",
             _ => "Lbl_DestinationPath"
         };
 
@@ -369,8 +369,8 @@ public sealed partial class ActionDialogViewModel : ObservableObject
         {
             RuleActionType.Copy => "ActionDestinationHelp_Copy",
             RuleActionType.Move => "ActionDestinationHelp_Move",
-            RuleActionType.CreateArchive => "ActionDestinationHelp_CreateZip",
-            RuleActionType.ExtractArchive => "ActionDestinationHelp_ExtractZip",
+            RuleActionType.CreateZip => "ActionDestinationHelp_CreateZip",
+            RuleActionType.ExtractZip => "ActionDestinationHelp_ExtractZip",
             _ => "ActionDestinationHelp_Default"
         };
 
@@ -481,3 +481,13 @@ public sealed partial class ActionDialogViewModel : ObservableObject
         };
     }
 }
+
+/// <summary>
+/// A pattern token the dialogs list beside a pattern box; a double-click inserts Token.
+/// </summary>
+public sealed record TokenReferenceItem(string Token, string Description);
+
+/// <summary>
+/// An archive format offered when creating an archive: Value is stored as ArchiveFormat, Label is shown.
+/// </summary>
+public sealed record ArchiveCreateFormatOption(string Value, string Label);

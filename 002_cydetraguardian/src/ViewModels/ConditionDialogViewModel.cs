@@ -16,17 +16,17 @@ public sealed partial class ConditionDialogViewModel : ObservableObject
     /// </summary>
     private static readonly Dictionary<ConditionType, ConditionOperator[]> SupportedOperators = new()
     {
-        [ConditionType.FileName] = [ConditionOperator.Contains, ConditionOperator.StartsWith, ConditionOperator.EndsWith, ConditionOperator.Matches, ConditionOperator.Equals, ConditionOperator.NotEquals],
-        [ConditionType.Path] = [ConditionOperator.Contains, ConditionOperator.StartsWith, ConditionOperator.EndsWith, ConditionOperator.Matches, ConditionOperator.Equals, ConditionOperator.NotEquals],
-        [ConditionType.Extension] = [ConditionOperator.Equals, ConditionOperator.NotEquals, ConditionOperator.Matches],
+        [ConditionType.FileName] = [ConditionOperator.Contains, ConditionOperator.StartsWith, ConditionOperator.EndsWith, ConditionOperator.Regex, ConditionOperator.Equals, ConditionOperator.NotEquals],
+        [ConditionType.Path] = [ConditionOperator.Contains, ConditionOperator.StartsWith, ConditionOperator.EndsWith, ConditionOperator.Regex, ConditionOperator.Equals, ConditionOperator.NotEquals],
+        [ConditionType.Extension] = [ConditionOperator.Equals, ConditionOperator.NotEquals, ConditionOperator.Regex],
         [ConditionType.ItemKind] = [ConditionOperator.Equals, ConditionOperator.NotEquals],
         [ConditionType.FileSize] = [ConditionOperator.LessThan, ConditionOperator.GreaterThan, ConditionOperator.Equals, ConditionOperator.Between],
         [ConditionType.Age] = [ConditionOperator.LessThan, ConditionOperator.GreaterThan, ConditionOperator.Equals, ConditionOperator.Between],
         [ConditionType.LastWriteTime] = [ConditionOperator.LessThan, ConditionOperator.GreaterThan, ConditionOperator.Equals, ConditionOperator.Between],
         [ConditionType.CreationTime] = [ConditionOperator.LessThan, ConditionOperator.GreaterThan, ConditionOperator.Equals, ConditionOperator.Between],
-        [ConditionType.ArchiveFormat] = [ConditionOperator.IsAnyOf, ConditionOperator.IsNotAnyOf],
-        [ConditionType.AttributeSet] = [ConditionOperator.IsAnyOf, ConditionOperator.IsNotAnyOf],
-        [ConditionType.TextContent] = [ConditionOperator.Contains, ConditionOperator.StartsWith, ConditionOperator.EndsWith, ConditionOperator.Matches, ConditionOperator.Equals, ConditionOperator.NotEquals]
+        [ConditionType.ArchiveType] = [ConditionOperator.IsTrue, ConditionOperator.IsFalse],
+        [ConditionType.Attributes] = [ConditionOperator.IsTrue, ConditionOperator.IsFalse],
+        [ConditionType.TextContent] = [ConditionOperator.Contains, ConditionOperator.StartsWith, ConditionOperator.EndsWith, ConditionOperator.Regex, ConditionOperator.Equals, ConditionOperator.NotEquals]
     };
 
     [ObservableProperty]
@@ -76,7 +76,7 @@ public sealed partial class ConditionDialogViewModel : ObservableObject
         SelectedItemKind = Enum.TryParse(Result.Value, true, out FileSystemItemKind itemKind)
             ? itemKind
             : FileSystemItemKind.File;
-        // Seeded even when the type is not AttributeSet, so this may hold unrelated text such as a
+        // Seeded even when the type is not Attributes, so this may hold unrelated text such as a
         // file name; only Apply and the change handler decide whether it is written back.
         SelectedAttributeName = string.IsNullOrWhiteSpace(Result.Value)
             ? "ReadOnly"
@@ -106,19 +106,19 @@ public sealed partial class ConditionDialogViewModel : ObservableObject
 
     public bool UsesItemKindSelector => Result.ConditionType == ConditionType.ItemKind;
 
-    public bool UsesAttributeSelector => Result.ConditionType == ConditionType.AttributeSet;
+    public bool UsesAttributeSelector => Result.ConditionType == ConditionType.Attributes;
 
     /// <summary>
-    /// True for ArchiveFormat and AttributeSet, whose table entries are only IsAnyOf and
-    /// IsNotAnyOf.
+    /// True for ArchiveType and Attributes, whose table entries are only IsTrue and
+    /// IsFalse.
     /// </summary>
-    public bool UsesBooleanOperatorOnly => Result.ConditionType is ConditionType.ArchiveFormat or ConditionType.AttributeSet;
+    public bool UsesBooleanOperatorOnly => Result.ConditionType is ConditionType.ArchiveType or ConditionType.Attributes;
 
     /// <summary>
-    /// IsNotAnyOf shows no format list; Apply clears SecondaryValue in that case.
+    /// IsFalse shows no format list; Apply clears SecondaryValue in that case.
     /// </summary>
-    public bool UsesArchiveFormatSelection => Result.ConditionType == ConditionType.ArchiveFormat
-        && Result.Operator == ConditionOperator.IsAnyOf;
+    public bool UsesArchiveFormatSelection => Result.ConditionType == ConditionType.ArchiveType
+        && Result.Operator == ConditionOperator.IsTrue;
 
     public bool UsesSecondaryValue => Result.Operator == ConditionOperator.Between;
 
@@ -150,6 +150,9 @@ public sealed partial class ConditionDialogViewModel : ObservableObject
     {
         RebuildOperators();
 
+        // Rebuilding empties the operator list, which clears the combo's selection; Result raises
+        // no change events, so its bindings are refreshed to show the (possibly reset) operator.
+        OnPropertyChanged(nameof(Result));
         OnPropertyChanged(nameof(UsesItemKindSelector));
         OnPropertyChanged(nameof(UsesAttributeSelector));
         OnPropertyChanged(nameof(UsesBooleanOperatorOnly));
@@ -210,7 +213,7 @@ public sealed partial class ConditionDialogViewModel : ObservableObject
                 ? SelectedAttributeName
                 : ConditionValue;
         // Between takes priority: its second bound goes into SecondaryValue, otherwise
-        // SecondaryValue carries the archive key list for IsAnyOf on ArchiveFormat, and every
+        // SecondaryValue carries the archive key list for IsTrue on ArchiveType, and every
         // other combination clears it.
         if (UsesSecondaryValue)
         {

@@ -62,7 +62,7 @@ public sealed partial class FolderDialogViewModel : ObservableObject
     /// These computed properties read Result directly, so they only refresh when the dialog calls
     /// the matching Notify method after changing the mode or source kind.
     /// </summary>
-    public bool UsesFilteredSource => Result.SourceKind == FolderSourceKind.Filtered;
+    public bool UsesFilteredSource => Result.SourceKind == FolderSourceKind.FilteredView;
 
     public string MonitoringModeHelpText => GuardianUiText.GetMonitoringModeDescription(Result.MonitoringMode);
 

@@ -32,10 +32,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         FolderItems.Count(x => x.IsActive));
     public string IntervalRuleCountText => string.Format(
         LocalizationHelper.GetString("StatusBar_IntervalRules"),
-        GetAutomaticRuleCount(TriggerType.IntervalMinutes));
+        GetAutomaticRuleCount(TriggerType.Interval));
     public string DailyRuleCountText => string.Format(
         LocalizationHelper.GetString("StatusBar_DailyRules"),
-        GetAutomaticRuleCount(TriggerType.DailyTime));
+        GetAutomaticRuleCount(TriggerType.TimePoint));
     /// <summary>
     /// Checks run in a fixed order, so the first blocking reason shown is: no rule, unsaved edits,
     /// inactive rule, trigger not startable manually, then an execution already running.
@@ -94,20 +94,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Event-based triggers need DirectoryEvents, interval triggers need Interval, daily triggers
-    /// need DailyTime; Both allows all three. Any other trigger type, and a null mode, falls to the
+    /// Event-based triggers need Watcher, interval triggers need Interval, time-point triggers
+    /// need Scheduled; Hybrid allows all three. Any other trigger type, and a null mode, falls to the
     /// default arm only for types not listed, so listed types are rejected when no folder is
     /// selected.
     /// </summary>
     private static bool IsTriggerCompatible(MonitoringMode? monitoringMode, TriggerType triggerType)
         => triggerType switch
         {
-            TriggerType.DirectoryEventsWithinInterval or TriggerType.DirectoryEventsWithinTimeRange or TriggerType.FileEventsWithinInterval
-                => monitoringMode is MonitoringMode.DirectoryEvents or MonitoringMode.Both,
-            TriggerType.IntervalMinutes
-                => monitoringMode is MonitoringMode.Interval or MonitoringMode.Both,
-            TriggerType.DailyTime
-                => monitoringMode is MonitoringMode.DailyTime or MonitoringMode.Both,
+            TriggerType.FileCreated or TriggerType.FileChanged or TriggerType.FileRenamed
+                => monitoringMode is MonitoringMode.Watcher or MonitoringMode.Hybrid,
+            TriggerType.Interval
+                => monitoringMode is MonitoringMode.Interval or MonitoringMode.Hybrid,
+            TriggerType.TimePoint
+                => monitoringMode is MonitoringMode.Scheduled or MonitoringMode.Hybrid,
             _ => true
         };
 
@@ -257,7 +257,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             MonitoredFolderId = SelectedFolder.Id,
             Name = "Neue Regel",
             Priority = SelectedFolder.Rules.Any() ? SelectedFolder.Rules.Max(x => x.Priority) + 1 : 1,
-            TriggerType = TriggerType.Immediate,
+            TriggerType = TriggerType.Manual,
             TriggerConfig = JsonSerializer.Serialize(new TriggerConfiguration())
         };
         // Every new rule gets exactly one When group (All) and one Except group (Any); the

@@ -31,7 +31,7 @@ public sealed partial class MainWindowViewModel: ObservableObject
         if (SelectedRule == null || ReferenceEquals(dragged, target))
             return;
 
-        var whenGroup = SelectedRule.ConditionGroups.FirstOrDefault(x => x.GroupRole == RuleGroupRole.WhenConditions);
+        var whenGroup = SelectedRule.ConditionGroups.FirstOrDefault(x => x.GroupRole == RuleGroupRole.When);
         if (whenGroup == null)
             return;
 
@@ -47,7 +47,7 @@ public sealed partial class MainWindowViewModel: ObservableObject
         if (SelectedRule == null || ReferenceEquals(dragged, target))
             return;
 
-        var exceptGroup = SelectedRule.ConditionGroups.FirstOrDefault(x => x.GroupRole == RuleGroupRole.ExceptConditions);
+        var exceptGroup = SelectedRule.ConditionGroups.FirstOrDefault(x => x.GroupRole == RuleGroupRole.Except);
         if (exceptGroup == null)
             return;
 
@@ -225,7 +225,7 @@ public sealed partial class MainWindowViewModel: ObservableObject
         if (SelectedTriggerType == TriggerType.Interval)
             configuration.IntervalMinutes = Math.Max(1, TriggerIntervalMinutes);
 
-        if (SelectedTriggerType == TriggerType.DailyTime)
+        if (SelectedTriggerType == TriggerType.TimePoint)
             configuration.DailyTime = string.IsNullOrWhiteSpace(TriggerDailyTime) ? "08:00" : TriggerDailyTime;
 
         var json = JsonSerializer.Serialize(configuration);
@@ -556,10 +556,10 @@ public sealed partial class MainWindowViewModel: ObservableObject
     private bool CanRunNow() => !IsExecutionRunning;
 
     /// <summary>
-    /// Interval rules cannot be started manually; on-demand and daily-time rules can.
+    /// Interval rules cannot be started manually; manual and time-point rules can.
     /// </summary>
     private static bool CanTriggerBeStartedManually(TriggerType triggerType)
-        => triggerType == TriggerType.OnDemand || triggerType == TriggerType.DailyTime;
+        => triggerType == TriggerType.Manual || triggerType == TriggerType.TimePoint;
 
 
     private int GetRuleIndex(RuleDefinition? rule)

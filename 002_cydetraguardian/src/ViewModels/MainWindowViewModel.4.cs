@@ -2,11 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using cydetra.Controls.MainMenu;
-using cydetra.guardian.Application.Interfaces;
 using cydetra.guardian.Domain.Entities;
 using cydetra.guardian.Domain.Enums;
-using cydetra.guardian.Domain.Results;
-using cydetra.guardian.Domain.Services;
 using cydetra.guardian.Helpers;
 using cydetra.guardian.Infrastructure.Data;
 
@@ -329,43 +326,4 @@ public sealed partial class MainWindowViewModel : ObservableObject
             _watcherCoordinator.IsRunning,
             _watcherCoordinator.ActiveWatcherCount);
     }
-
-    [ObservableProperty]
-    private MonitoredFolder? selectedFolder;
-
-    [ObservableProperty]
-    private RuleDefinition? selectedRule;
-
-    [ObservableProperty]
-    private RuleCondition? selectedWhenCondition;
-
-    [ObservableProperty]
-    private RuleCondition? selectedExceptCondition;
-
-    [ObservableProperty]
-    private RuleAction? selectedAction;
-
-    [ObservableProperty]
-    private bool monitoringPaused;
-
-    [ObservableProperty]
-    private bool watcherRunning;
-
-    [ObservableProperty]
-    private int activeWatcherCount;
-
-    [ObservableProperty]
-    private bool isExecutionRunning;
-
-    [ObservableProperty]
-    private int executionActivityVersion;
-
-    [ObservableProperty]
-    private bool hasUnsavedRuleChanges;
-
-    [ObservableProperty]
-    private bool isPreviewOverlayVisible;
-
-    [ObservableProperty]
-    private string previewOverlayTitleText = LocalizationHelper.GetString("Btn_RunPreview");
 }

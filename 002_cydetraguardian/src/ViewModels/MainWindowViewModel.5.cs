@@ -6,48 +6,6 @@ namespace cydetra.guardian.ViewModels;
 
 public sealed partial class MainWindowViewModel
 {
-    [ObservableProperty]
-    public partial string PreviewOverlayStatusText { get; set; } = "상태 확인 중...";
-
-    [ObservableProperty]
-    public partial bool IsExecutionOverlayVisible { get; set; }
-
-    [ObservableProperty]
-    public partial string ExecutionOverlayTitleText { get; set; } = "규칙이 실행되었습니다.";
-
-    [ObservableProperty]
-    public partial string ExecutionOverlayStatusText { get; set; } = "실행 준비 중...";
-
-    [ObservableProperty]
-    public partial bool IsExecutionOverlayProgressVisible { get; set; } = true;
-
-    [ObservableProperty]
-    public partial bool IsExecutionOverlayCloseVisible { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsExecutionOverlayCancelVisible { get; set; }
-
-    [ObservableProperty]
-    public partial TriggerType? SelectedTriggerType { get; set; }
-
-    [ObservableProperty]
-    public partial ConditionGroupOperator SelectedWhenGroupOperator { get; set; } = ConditionGroupOperator.And;
-
-    [ObservableProperty]
-    public partial ConditionGroupOperator SelectedExceptGroupOperator { get; set; } = ConditionGroupOperator.Or;
-
-    [ObservableProperty]
-    public partial int TriggerIntervalMinutes { get; set; } = 30;
-
-    [ObservableProperty]
-    public partial string TriggerDailyTime { get; set; } = "09:00";
-
-    [ObservableProperty]
-    public partial bool TriggerIncludeFiles { get; set; } = true;
-
-    [ObservableProperty]
-    public partial bool TriggerIncludeDirectories { get; set; }
-
     partial void OnSelectedFolderChanged(MonitoredFolder? value)
     {
         // Leaving a folder with unsaved rule edits is deferred to a prompt; the internal and
@@ -140,12 +98,12 @@ public sealed partial class MainWindowViewModel
                 _isLoadingTriggerConfiguration = false;
             }
 
-            // A rule with no When or Except group falls back to the same defaults as the property
-            // initializers: And for When, Or for Except.
+            // A rule with no When or Except group falls back to All for When and Any for Except, as
+            // a new rule gets them.
             SelectedWhenGroupOperator = value?.ConditionGroups
-                .FirstOrDefault(x => x.GroupRole == RuleGroupRole.When)?.GroupOperator ?? ConditionGroupOperator.And;
+                .FirstOrDefault(x => x.GroupRole == RuleGroupRole.When)?.GroupOperator ?? ConditionGroupOperator.All;
             SelectedExceptGroupOperator = value?.ConditionGroups
-                .FirstOrDefault(x => x.GroupRole == RuleGroupRole.Except)?.GroupOperator ?? ConditionGroupOperator.Or;
+                .FirstOrDefault(x => x.GroupRole == RuleGroupRole.Except)?.GroupOperator ?? ConditionGroupOperator.Any;
         }
         finally
         {

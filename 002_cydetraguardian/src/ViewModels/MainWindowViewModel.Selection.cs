@@ -256,6 +256,7 @@ public sealed partial class MainWindowViewModel
 
         // The rule id and name are copied before the await so the preview dialog is titled with
         // the rule that was previewed even if the selection changes while it runs.
+        MonitoredFolder folder = SelectedFolder;
         Guid ruleId = SelectedRule.Id;
         string ruleName = SelectedRule.Name;
         var previewItems = Array.Empty<cydetra.guardian.Application.Models.PreviewItem>();
@@ -267,9 +268,19 @@ public sealed partial class MainWindowViewModel
         {
             await RunBackgroundExecutionAsync(async cancellationToken =>
             {
-                previewItems = await App.GetRequiredService<IRuleEngine>()
-                    .PreviewFolderAsync(SelectedFolder, ruleId, cancellationToken)
-                    .ConfigureAwait(true);
+                // Runs the rule engine for the folder as a manual dry run limited to this one rule.
+                var result = await _ruleEngine.ExecuteFolderAsync(
+                    folder,
+                    new cydetra.guardian.Application.Models.TriggerContext
+                    {
+                        TriggerType = TriggerType.Manual,
+                        TriggerSource = TriggerSource.Preview,
+                        TargetRuleId = ruleId
+                    },
+                    true,
+                    cancellationToken).ConfigureAwait(true);
+                previewItems = result.Items.ToArray();
+                await RefreshHistoryAsync().ConfigureAwait(true);
             }).ConfigureAwait(true);
         }
         finally
@@ -280,7 +291,7 @@ public sealed partial class MainWindowViewModel
             IsPreviewOverlayVisible = false;
         }
 
-        _dialogService.ShowPreviewDialog(previewItems, ruleName, allowApplyNow: true);
+        _dialogService.ShowPreviewDialog(previewItems, ruleName, isRuleScope: true);
     }
 
     [RelayCommand(CanExecute = nameof(CanShowRuleHistoryWindow))]
@@ -332,9 +343,9 @@ public sealed partial class MainWindowViewModel
                         new cydetra.guardian.Application.Models.TriggerContext
                         {
                             TriggerType = TriggerType.Manual,
-                            TriggerSource = TriggerSource.Ui
+                            TriggerSource = TriggerSource.Manual
                         },
-                        cancellable: false,
+                        dryRun: false,
                         cancellationToken).ConfigureAwait(true);
                 }
 
@@ -408,10 +419,10 @@ public sealed partial class MainWindowViewModel
                     new cydetra.guardian.Application.Models.TriggerContext
                     {
                         TriggerType = TriggerType.Manual,
-                        TriggerSource = TriggerSource.Ui,
+                        TriggerSource = TriggerSource.Manual,
                         TargetRuleId = SelectedRule.Id
                     },
-                    cancellable: false,
+                    dryRun: false,
                     cancellationToken).ConfigureAwait(true);
 
                 await RefreshHistoryAsync().ConfigureAwait(true);

@@ -53,6 +53,24 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private Guid? _activeFolderId;
     private Guid? _activeRuleId;
 
+    /// <summary>
+    /// This is the shortest time the rule activity indicator stays visible, so very short runs
+    /// still show a visible blink.
+    /// </summary>
+    private static readonly TimeSpan RuleIndicatorMinimumVisibleDuration = TimeSpan.FromMilliseconds(320);
+
+    /// <summary>
+    /// This holds everything read during loading, so it can be applied to the bound properties in
+    /// one step afterwards.
+    /// </summary>
+    private sealed record MainWindowLoadSnapshot(
+        IReadOnlyList<MonitoredFolder> Folders,
+        Guid? SelectedFolderId,
+        Guid? SelectedRuleId,
+        bool MonitoringPaused,
+        bool WatcherRunning,
+        int ActiveWatcherCount);
+
     public MainWindowViewModel(
         IDbContextFactory<GuardianDbContext> dbContextFactory,
         IRuleEngine ruleEngine,
@@ -193,7 +211,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Asks whether to save unsaved rule changes before moving to the target folder or rule. Yes
-    /// saves with forcePersist; if the save fails, the method returns and the selection stays where
+    /// saves with the sanity check; if the save fails, the method returns and the selection stays where
     /// it was. No reloads from the database, throwing away the edits before the selection moves.
     /// </summary>
     private async Task HandlePendingSelectionChangeAsync(Guid? targetFolderId, Guid? targetRuleId)
@@ -202,7 +220,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             if (Confirm("Confirm_SaveRuleChanges_Message", "Confirm_SaveRuleChanges_Title"))
             {
-                if (!await SaveRuleDetailsAsync(forcePersist: true))
+                if (!await SaveRuleDetailsAsync(validateBeforeSave: true))
                 {
                     return;
                 }
@@ -338,14 +356,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public bool UsesIntervalTriggerSettings => SelectedTriggerType == TriggerType.Interval;
 
     /// <summary>Gets a value indicating whether the ui currently uses daily trigger settings.</summary>
-    public bool UsesDailyTriggerSettings => SelectedTriggerType == TriggerType.Daily;
+    public bool UsesDailyTriggerSettings => SelectedTriggerType == TriggerType.TimePoint;
 
     /// <summary>Gets a value indicating whether the ui currently uses common trigger item filters.</summary>
     public bool UsesCommonTriggerItemFilters => SelectedTriggerType is TriggerType.FileCreated or
-        TriggerType.FileModified or
-        TriggerType.FileDeleted or
+        TriggerType.FileChanged or
+        TriggerType.FileRenamed or
         TriggerType.Interval or
-        TriggerType.Daily;
+        TriggerType.TimePoint;
 
     /// <summary>Gets the selected rule when conditions.</summary>
     public IReadOnlyList<RuleCondition> WhenConditions =>

@@ -449,7 +449,7 @@ public sealed class JavaScriptActionService(
             || fullPath.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
-    internal static string NormalizeRelativeDirectory(string path)
+    private static string NormalizeRelativeDirectory(string path)
     {
         var normalized = (path ?? string.Empty)
             .Replace('\\', '/')
