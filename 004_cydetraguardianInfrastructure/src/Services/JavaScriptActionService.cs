@@ -240,7 +240,7 @@ public sealed class JavaScriptActionService(
         Directory.CreateDirectory(destinationDirectory);
         var target = GetUniquePath(Path.Combine(destinationDirectory, Path.GetFileName(sourcePath)));
         File.Copy(sourcePath, target, overwrite: false);
-        return Task.FromResult(ActionExecutionResult.Succeeded($"JavaScript Copy -> {target}", target));
+        return Task.FromResult(ActionExecutionResult.Succeeded($"JavaScript Copy -> {target}"));
     }
 
     private static Task<ActionExecutionResult> MoveAsync(string sourcePath, string destinationDirectory, CancellationToken cancellationToken)
@@ -388,7 +388,7 @@ public sealed class JavaScriptActionService(
             ? destination
             : Path.Combine(destination, Path.GetFileNameWithoutExtension(sourcePath) + ".zip");
         await archiveService.CreateZipAsync(sourcePath, targetPath, null, cancellationToken);
-        return ActionExecutionResult.Succeeded($"JavaScript CreateZip -> {targetPath}", targetPath);
+        return ActionExecutionResult.Succeeded($"JavaScript CreateZip -> {targetPath}");
     }
 
     private async Task<ActionExecutionResult> ExtractZipAsync(string sourcePath, string destination, CancellationToken cancellationToken)
@@ -399,7 +399,7 @@ public sealed class JavaScriptActionService(
         }
 
         await archiveService.ExtractZipAsync(sourcePath, destination, cancellationToken);
-        return ActionExecutionResult.Succeeded($"JavaScript ExtractZip -> {destination}", destination);
+        return ActionExecutionResult.Succeeded($"JavaScript ExtractZip -> {destination}");
     }
 
     /// <summary>

@@ -206,6 +206,25 @@ public sealed class RuleEngine : IRuleEngine
 
             statuses.Add(actionResult.Status);
             details.Add($"{action.ActionType}: {actionResult.Details}");
+            // An action that moved the item hands its new path to the next action.
+            if (actionResult.OutputPath is { } outputPath)
+            {
+                item = new FileSystemEntryContext
+                {
+                    FullPath = outputPath,
+                    Name = Path.GetFileName(outputPath),
+                    DirectoryPath = Path.GetDirectoryName(outputPath) ?? item.DirectoryPath,
+                    RootFolderPath = item.RootFolderPath,
+                    RelativePath = Path.GetRelativePath(item.RootFolderPath, outputPath).Replace('\\', '/'),
+                    Extension = item.ItemKind == FileSystemItemKind.File ? Path.GetExtension(outputPath) : string.Empty,
+                    ItemKind = item.ItemKind,
+                    SizeInBytes = item.SizeInBytes,
+                    CreatedUtc = item.CreatedUtc,
+                    LastWriteUtc = item.LastWriteUtc,
+                    Attributes = item.Attributes,
+                    PreviousPath = item.PreviousPath
+                };
+            }
         }
 
         return statuses.Count == 0 ? ExecutionStatus.Skipped : CombineStatuses(statuses);
