@@ -133,6 +133,21 @@ public sealed class ActionTests(AppHostFixture app) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task MoveWithOnlyAFolderPattern_SortsOnce_AndLeavesTheSortedItemOnTheNextRun()
+    {
+        Write("a.pdf", "a");
+        var folder = new MonitoredFolder { PhysicalPath = Root, IncludeSubfolders = true };
+        Rule(folder, (RuleActionType.Move, """{"FolderPattern":"{yyyy}"}"""));
+
+        Assert.Equal(ExecutionStatus.Succeeded.ToString(), Assert.Single((await RunAsync(folder, dryRun: false)).Items).Status);
+        var sorted = Path.Combine(Root, DateTime.Now.ToString("yyyy"), "a.pdf");
+        Assert.True(File.Exists(sorted));
+
+        Assert.Equal(ExecutionStatus.Skipped.ToString(), Assert.Single((await RunAsync(folder, dryRun: false)).Items).Status);
+        Assert.True(File.Exists(sorted));
+    }
+
+    [Fact]
     public async Task RenameThenSort_WorkOnTheMovedItem_AndRemoveEmptyFoldersCleansUp()
     {
         Write("in/a.pdf", "a");
