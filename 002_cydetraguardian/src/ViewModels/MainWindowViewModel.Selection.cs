@@ -653,8 +653,16 @@ public sealed partial class MainWindowViewModel
         }
 
         // The sanity check runs after the replacement rows are staged but before SaveChangesAsync,
-        // so declining it discards the whole pending rewrite and nothing is written.
-        if (validateBeforeSave && !ConfirmRuleSanityIssues(entity))
+        // so declining it discards the whole pending rewrite and nothing is written. EF keeps the
+        // removed rows in the navigations until then, so it sees the rule with the staged rows only.
+        if (validateBeforeSave && !ConfirmRuleSanityIssues(new RuleDefinition
+            {
+                Name = entity.Name,
+                TriggerType = entity.TriggerType,
+                TriggerConfig = entity.TriggerConfig,
+                ConditionGroups = entity.ConditionGroups.Where(x => db.Entry(x).State == EntityState.Added).ToList(),
+                Actions = entity.Actions.Where(x => db.Entry(x).State == EntityState.Added).ToList()
+            }))
         {
             return false;
         }

@@ -92,8 +92,9 @@ public static class GuardianSeedData
             TriggerConfig = JsonSerializer.Serialize(new Application.Models.TriggerConfiguration())
         };
 
-        // Each rule gets one root group with All, so every condition inside must match;
-        // ParentGroupId stays unset because this is the top of the tree.
+        // Each rule gets a When root group with All, so every condition inside must match, and an
+        // empty Except root group with Any, as a rule made in the app does; ParentGroupId stays unset
+        // because these are the top of the tree.
         var rootGroup = new RuleConditionGroup
         {
             RuleDefinitionId = rule.Id,
@@ -111,10 +112,11 @@ public static class GuardianSeedData
         });
 
         rule.ConditionGroups.Add(rootGroup);
+        rule.ConditionGroups.Add(new RuleConditionGroup { RuleDefinitionId = rule.Id, GroupRole = RuleGroupRole.Except, GroupOperator = ConditionGroupOperator.Any, Name = "Ausser" });
         rule.Actions.Add(new RuleAction
         {
             RuleDefinitionId = rule.Id,
-            ActionType = RuleActionType.Move,
+            ActionType = RuleActionType.SortIntoSubfolder,
             ConfigurationJson = "{\"FolderPattern\":\"{yyyy}\"}"
         });
 
@@ -150,6 +152,7 @@ public static class GuardianSeedData
         });
 
         rule.ConditionGroups.Add(rootGroup);
+        rule.ConditionGroups.Add(new RuleConditionGroup { RuleDefinitionId = rule.Id, GroupRole = RuleGroupRole.Except, GroupOperator = ConditionGroupOperator.Any, Name = "Ausser" });
         rule.Actions.Add(new RuleAction
         {
             RuleDefinitionId = rule.Id,
@@ -191,6 +194,7 @@ public static class GuardianSeedData
         });
 
         rule.ConditionGroups.Add(rootGroup);
+        rule.ConditionGroups.Add(new RuleConditionGroup { RuleDefinitionId = rule.Id, GroupRole = RuleGroupRole.Except, GroupOperator = ConditionGroupOperator.Any, Name = "Ausser" });
         rule.Actions.Add(new RuleAction
         {
             RuleDefinitionId = rule.Id,

@@ -72,14 +72,10 @@ public sealed class ActionExecutor(
             return ActionExecutionResult.Skipped($"{name} skipped, source no longer exists -> {item.FullPath}");
         }
 
-        // The seeded move rule keeps its destination under FolderPattern: it sorts, and like a sort
-        // it leaves an item that already lies in the target, so its own move does not trigger it again.
         var destination = Get(config, "DestinationPath");
         if (destination is null)
         {
-            return !copy && Get(config, "FolderPattern") is not null
-                ? Sort(item, config, dryRun)
-                : ActionExecutionResult.Failed($"{name}: no DestinationPath");
+            return ActionExecutionResult.Failed($"{name}: no DestinationPath");
         }
 
         var targetDirectory = WithRelativeDirectory(ResolvePath(destination, item), item, config);

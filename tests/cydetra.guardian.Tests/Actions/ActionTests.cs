@@ -133,11 +133,11 @@ public sealed class ActionTests(AppHostFixture app) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task MoveWithOnlyAFolderPattern_SortsOnce_AndLeavesTheSortedItemOnTheNextRun()
+    public async Task SeededSortByYear_SortsOnce_AndLeavesTheSortedItemOnTheNextRun()
     {
         Write("a.pdf", "a");
         var folder = new MonitoredFolder { PhysicalPath = Root, IncludeSubfolders = true };
-        Rule(folder, (RuleActionType.Move, """{"FolderPattern":"{yyyy}"}"""));
+        Rule(folder, (RuleActionType.SortIntoSubfolder, """{"FolderPattern":"{yyyy}"}"""));
 
         Assert.Equal(ExecutionStatus.Succeeded.ToString(), Assert.Single((await RunAsync(folder, dryRun: false)).Items).Status);
         var sorted = Path.Combine(Root, DateTime.Now.ToString("yyyy"), "a.pdf");

@@ -33,9 +33,12 @@ public sealed class InfrastructureTests(AppHostFixture app)
         Assert.Equal(["Archiv Dropzone", "Rechnungen Eingang"], folders.Select(x => x.DisplayName).Order());
         var sortRule = folders.SelectMany(x => x.Rules).Single(x => x.Name == "PDF nach Jahr sortieren");
         Assert.Equal(TriggerType.FileCreated, sortRule.TriggerType);
-        var condition = sortRule.ConditionGroups.Single().Conditions.Single();
+        Assert.All(folders.SelectMany(x => x.Rules), rule => Assert.Equal(
+            [(RuleGroupRole.When, ConditionGroupOperator.All), (RuleGroupRole.Except, ConditionGroupOperator.Any)],
+            rule.ConditionGroups.Select(x => (x.GroupRole, x.GroupOperator)).Order()));
+        var condition = sortRule.ConditionGroups.Single(x => x.GroupRole == RuleGroupRole.When).Conditions.Single();
         Assert.Equal((ConditionType.Extension, ConditionOperator.Equals, ".pdf"), (condition.ConditionType, condition.Operator, condition.Value));
-        Assert.Equal(RuleActionType.Move, sortRule.Actions.Single().ActionType);
+        Assert.Equal(RuleActionType.SortIntoSubfolder, sortRule.Actions.Single().ActionType);
         Assert.Equal(3, folders.Sum(x => x.Rules.Count));
     }
 
