@@ -65,7 +65,8 @@ public sealed class ExecutionJournalService(
         {
             Take = count,
             MonitoredFolderId = monitoredFolderId,
-            RuleDefinitionId = ruleDefinitionId
+            RuleDefinitionId = ruleDefinitionId,
+            IncludeUnassignedRuleJobs = true
         }, cancellationToken)).Jobs;
 
     public Task<HistoryPage> GetHistoryPageAsync(HistoryQuery query, CancellationToken cancellationToken = default)
@@ -93,7 +94,7 @@ public sealed class ExecutionJournalService(
         => RunAsync(async db =>
         {
             var sizeBefore = new FileInfo(paths.HistoryDatabasePath).Length;
-            var jobs = Filter(db, monitoredFolderId, ruleDefinitionId, false);
+            var jobs = Filter(db, monitoredFolderId, ruleDefinitionId, true);
             var deletedItems = await db.ExecutionItems.Where(x => jobs.Any(job => job.Id == x.ExecutionJobId)).ExecuteDeleteAsync(cancellationToken);
             var deletedJobs = await jobs.ExecuteDeleteAsync(cancellationToken);
             // The file only shrinks once the freed pages are given back.
@@ -108,7 +109,7 @@ public sealed class ExecutionJournalService(
 
     public async Task ExportHistoryCsvAsync(string csvPath, Guid? monitoredFolderId = null, Guid? ruleDefinitionId = null, CancellationToken cancellationToken = default)
     {
-        var jobs = await RunAsync(db => Filter(db, monitoredFolderId, ruleDefinitionId, false)
+        var jobs = await RunAsync(db => Filter(db, monitoredFolderId, ruleDefinitionId, true)
             .OrderByDescending(x => x.StartedUtc)
             .ToListAsync(cancellationToken), cancellationToken);
 

@@ -49,9 +49,12 @@ public sealed class InfrastructureTests(AppHostFixture app)
         var ruleId = Guid.NewGuid();
         var ruleJob = await RunJobAsync(folder, ruleId, TriggerSource.Manual, ExecutionStatus.Succeeded, null);
         var folderJob = await RunJobAsync(folder, null, TriggerSource.Watcher, ExecutionStatus.Failed, "kaputt, \"sehr\"");
+        var otherRuleJob = await RunJobAsync(folder, Guid.NewGuid(), TriggerSource.Scheduled, ExecutionStatus.Succeeded, null);
 
-        Assert.Equal([folderJob, ruleJob], (await _journal.GetRecentJobsAsync(10, folder.Id)).Select(x => x.Id));
-        var stored = Assert.Single(await _journal.GetRecentJobsAsync(10, folder.Id, ruleId));
+        Assert.Equal([otherRuleJob, folderJob, ruleJob], (await _journal.GetRecentJobsAsync(10, folder.Id)).Select(x => x.Id));
+        var ruleHistory = await _journal.GetRecentJobsAsync(10, folder.Id, ruleId);
+        Assert.Equal([folderJob, ruleJob], ruleHistory.Select(x => x.Id));
+        var stored = ruleHistory[1];
         Assert.Equal((ExecutionStatus.Succeeded, 1, true), (stored.Status, stored.AffectedItemCount, stored.FinishedUtc >= stored.StartedUtc));
 
         var page = await _journal.GetHistoryPageAsync(new HistoryQuery { MonitoredFolderId = folder.Id, RuleDefinitionId = ruleId, IncludeUnassignedRuleJobs = true, Take = 1 });
@@ -60,15 +63,15 @@ public sealed class InfrastructureTests(AppHostFixture app)
         Assert.Equal(folderJob, Assert.Single((await _journal.GetHistoryPageAsync(new HistoryQuery { MonitoredFolderId = folder.Id, Status = ExecutionStatus.Failed })).Jobs).Id);
 
         var csvPath = Path.Combine(app.DataHome, "export", "history.csv");
-        await _journal.ExportHistoryCsvAsync(csvPath, folder.Id);
+        await _journal.ExportHistoryCsvAsync(csvPath, folder.Id, ruleId);
         var lines = await File.ReadAllLinesAsync(csvPath);
         Assert.Equal(3, lines.Length);
         Assert.StartsWith("JobId,FolderId,", lines[0]);
         Assert.EndsWith(",\"kaputt, \"\"sehr\"\"\"", lines[1]);
 
         var summary = await _journal.DeleteHistoryAsync(folder.Id, ruleId);
-        Assert.Equal((1, 1), (summary.DeletedJobs, summary.DeletedItems));
-        Assert.Equal([folderJob], (await _journal.GetRecentJobsAsync(10, folder.Id)).Select(x => x.Id));
+        Assert.Equal((2, 2), (summary.DeletedJobs, summary.DeletedItems));
+        Assert.Equal([otherRuleJob], (await _journal.GetRecentJobsAsync(10, folder.Id)).Select(x => x.Id));
     }
 
     [Fact]
