@@ -308,25 +308,9 @@ public partial class AboutWindow : CydetraDlgWindow
     /// </summary>
     private void RestartApplication()
     {
-        try
-        {
-            var exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
-            // The restart happens only when the executable path resolves to an existing file.
-            // Otherwise nothing happens, and the application keeps running with the new licence
-            // saved.
-            if (!string.IsNullOrEmpty(exePath) && System.IO.File.Exists(exePath))
-            {
-                // Neue Instanz starten
-                System.Diagnostics.Process.Start(exePath);
-                // Aktuelle Instanz beenden
-                Application.Current.Shutdown();
-            }
-        }
-        catch
-        {
-            // Wenn Neustart fehlschlägt, einfach beenden
-            Application.Current.Shutdown();
-        }
+        // App.RequestRestart starts the new copy only after this one has exited and freed the
+        // single-instance mutex.
+        ((App)Application.Current).RequestRestart();
     }
 
     private void Deactivate_Click(object sender, RoutedEventArgs e)

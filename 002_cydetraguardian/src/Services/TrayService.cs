@@ -125,13 +125,13 @@ public sealed class TrayService : ITrayService, IDisposable
             {
                 var window = App.GetRequiredService<MainWindow>();
                 window.EnsureInitializedAsync();
-                window.OpenSettings();
                 if (!window.IsVisible)
                 {
                     window.Show();
                 }
 
                 window.Activate();
+                window.OpenSettings();
             });
         });
         menu.Items.Add(new ToolStripSeparator());
@@ -387,13 +387,13 @@ public sealed class TrayService : ITrayService, IDisposable
         {
             var window = App.GetRequiredService<MainWindow>();
             window.EnsureInitializedAsync();
-            window.OpenSettings();
             if (!window.IsVisible)
             {
                 window.Show();
             }
 
             window.Activate();
+            window.OpenSettings();
         });
     }
 
