@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using cydetra.Controls.CydetraWindowNS;
 using cydetra.guardian.Domain.Entities;
+using cydetra.guardian.Models;
 using cydetra.guardian.ViewModels;
 
 namespace cydetra.guardian.Dialogs;

@@ -481,13 +481,3 @@ public sealed partial class ActionDialogViewModel : ObservableObject
         };
     }
 }
-
-/// <summary>
-/// A pattern token the dialogs list beside a pattern box; a double-click inserts Token.
-/// </summary>
-public sealed record TokenReferenceItem(string Token, string Description);
-
-/// <summary>
-/// An archive format offered when creating an archive: Value is stored as ArchiveFormat, Label is shown.
-/// </summary>
-public sealed record ArchiveCreateFormatOption(string Value, string Label);

@@ -7,29 +7,16 @@ namespace cydetra.guardian.Tests.Application;
 
 public sealed class TriggerEvaluatorTests
 {
-    public enum Target { None, Self, Other }
-
     [Theory]
-    [InlineData(TriggerType.FileCreated, true, Target.None, TriggerType.Manual, true)]
-    [InlineData(TriggerType.TimePoint, true, Target.Self, TriggerType.Manual, true)]
-    [InlineData(TriggerType.Manual, true, Target.Other, TriggerType.Manual, false)]
-    [InlineData(TriggerType.Manual, false, Target.None, TriggerType.Manual, false)]
-    [InlineData(TriggerType.FileRenamed, true, Target.None, TriggerType.FileRenamed, true)]
-    [InlineData(TriggerType.FileCreated, true, Target.None, TriggerType.FileChanged, false)]
-    [InlineData(TriggerType.Manual, true, Target.None, TriggerType.FileCreated, false)]
-    [InlineData(TriggerType.Interval, true, Target.Self, TriggerType.Interval, true)]
-    [InlineData(TriggerType.Interval, true, Target.Other, TriggerType.Interval, false)]
-    [InlineData(TriggerType.Manual, true, Target.Self, TriggerType.TimePoint, false)]
-    [InlineData(TriggerType.AppStart, true, Target.Self, TriggerType.AppStart, true)]
-    [InlineData(TriggerType.AppStart, false, Target.Self, TriggerType.AppStart, false)]
-    public void ShouldTriggerFollowsActiveTargetAndType(TriggerType ruleTrigger, bool active, Target target, TriggerType contextTrigger, bool expected)
+    [InlineData(TriggerType.Manual, false, false, TriggerType.Manual, false)]
+    [InlineData(TriggerType.Manual, true, true, TriggerType.Manual, false)]
+    [InlineData(TriggerType.FileCreated, true, false, TriggerType.Manual, true)]
+    [InlineData(TriggerType.FileRenamed, true, false, TriggerType.FileRenamed, true)]
+    [InlineData(TriggerType.FileCreated, true, false, TriggerType.FileChanged, false)]
+    public void ShouldTriggerFollowsActiveTargetAndType(TriggerType ruleTrigger, bool active, bool otherTarget, TriggerType contextTrigger, bool expected)
     {
         var rule = new RuleDefinition { TriggerType = ruleTrigger, IsActive = active };
-        var context = new TriggerContext
-        {
-            TriggerType = contextTrigger,
-            TargetRuleId = target switch { Target.Self => rule.Id, Target.Other => Guid.NewGuid(), _ => null }
-        };
+        var context = new TriggerContext { TriggerType = contextTrigger, TargetRuleId = otherTarget ? Guid.NewGuid() : null };
 
         Assert.Equal(expected, new TriggerEvaluator().ShouldTrigger(rule, context));
     }

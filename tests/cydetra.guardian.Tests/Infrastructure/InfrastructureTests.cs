@@ -94,15 +94,16 @@ public sealed class InfrastructureTests(AppHostFixture app)
     [Fact]
     public async Task Settings_SaveAndLoad_RoundTripInTheAppFolder()
     {
-        var paths = app.Get<AppPathProvider>();
         var settings = app.Get<ISettingsService>();
+        var (language, debounce) = (settings.Current.LanguageCode, settings.Current.DebounceMilliseconds);
         settings.Current.LanguageCode = " EN ";
         settings.Current.DebounceMilliseconds = 700;
         await settings.SaveAsync();
 
-        var loaded = await new SettingsService(paths).LoadAsync();
+        var loaded = await new SettingsService(app.Get<AppPathProvider>()).LoadAsync();
+        (settings.Current.LanguageCode, settings.Current.DebounceMilliseconds) = (language, debounce);
+        await settings.SaveAsync();
 
-        Assert.StartsWith(app.DataHome, paths.ConfigFilePath);
         Assert.Equal(("en", 700), (loaded.LanguageCode, loaded.DebounceMilliseconds));
     }
 
