@@ -657,8 +657,6 @@ public sealed partial class MainWindowViewModel
         // removed rows in the navigations until then, so it sees the rule with the staged rows only.
         if (validateBeforeSave && !ConfirmRuleSanityIssues(new RuleDefinition
             {
-                Name = entity.Name,
-                TriggerType = entity.TriggerType,
                 TriggerConfig = entity.TriggerConfig,
                 ConditionGroups = entity.ConditionGroups.Where(x => db.Entry(x).State == EntityState.Added).ToList(),
                 Actions = entity.Actions.Where(x => db.Entry(x).State == EntityState.Added).ToList()

@@ -93,8 +93,7 @@ public static class GuardianSeedData
         };
 
         // Each rule gets a When root group with All, so every condition inside must match, and an
-        // empty Except root group with Any, as a rule made in the app does; ParentGroupId stays unset
-        // because these are the top of the tree.
+        // empty Except root group with Any, as AddRuleAsync makes them; ParentGroupId stays unset.
         var rootGroup = new RuleConditionGroup
         {
             RuleDefinitionId = rule.Id,
