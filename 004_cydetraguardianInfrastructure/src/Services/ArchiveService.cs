@@ -40,6 +40,7 @@ public sealed class ArchiveService : IArchiveService
                 CreateTar(sourcePath, targetZipPath, entryName, cancellationToken);
                 break;
             case "tar.gz":
+            case "tar.bz2":
                 CreateTarGz(sourcePath, targetZipPath, entryName, cancellationToken);
                 break;
             default:
@@ -168,6 +169,7 @@ public sealed class ArchiveService : IArchiveService
         // Each run gets a fresh GUID-named folder under the workspace root, so concurrent runs on
         // the same archive never share files.
         var workspacePath = Path.Combine(_paths.WorkspaceRootPath, Guid.NewGuid().ToString("N"));
+        var repackPath = $"{workspacePath}.{Path.GetFileName(archivePath)}";
         Directory.CreateDirectory(workspacePath);
 
         await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
@@ -200,10 +202,11 @@ public sealed class ArchiveService : IArchiveService
                 File.Copy(archivePath, backupPath, overwrite: true);
             }
 
-            // Repacking goes back onto the original path. For zip targets the existing file is
-            // opened in Update mode, so entries whose files were removed from the workspace stay
-            // in the archive. Tar targets are deleted and rebuilt.
-            await CreateZipAsync(workspacePath, archivePath, cancellationToken: cancellationToken);
+            // The archive is rebuilt from the workspace in a new file beside it, named with the
+            // same suffix so the format is kept, which then replaces the original; entries whose
+            // files were removed from the workspace are gone from the result.
+            await CreateZipAsync(workspacePath, repackPath, cancellationToken: cancellationToken);
+            File.Move(repackPath, archivePath, overwrite: true);
 
             return new ArchivePipelineResult
             {
@@ -219,9 +222,9 @@ public sealed class ArchiveService : IArchiveService
             // it later.
             workspace.IsActive = false;
             workspace.CleanedUpUtc = DateTimeOffset.UtcNow;
-            // This save uses the caller's token, so a cancelled run can throw here and skip the
-            // directory delete that follows.
-            await db.SaveChangesAsync(cancellationToken);
+            // This save ignores the caller's token, so a cancelled run still records the row and
+            // deletes the directory, and its own exception is the one that reaches the caller.
+            await db.SaveChangesAsync(CancellationToken.None);
 
             try
             {
@@ -229,6 +232,8 @@ public sealed class ArchiveService : IArchiveService
                 {
                     Directory.Delete(workspacePath, recursive: true);
                 }
+
+                File.Delete(repackPath);
             }
             catch (Exception exception)
             {
@@ -281,16 +286,26 @@ public sealed class ArchiveService : IArchiveService
 
     private static string ResolveCreateArchiveFormat(string targetPath)
     {
-        // ".tar.gz" must be tested before ".tar". Other suffixes such as ".tgz" fall through to
-        // zip.
-        if (targetPath.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase))
+        // ".tar.gz" must be tested before ".tar". Other archive suffixes that cannot be written
+        // throw, so a zip is never written under another format's name; unknown ones give zip.
+        if (targetPath.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase) || targetPath.EndsWith(".tgz", StringComparison.OrdinalIgnoreCase))
         {
             return "tar.gz";
+        }
+
+        if (targetPath.EndsWith(".tar.bz2", StringComparison.OrdinalIgnoreCase) || targetPath.EndsWith(".tbz2", StringComparison.OrdinalIgnoreCase))
+        {
+            return "tar.bz2";
         }
 
         if (targetPath.EndsWith(".tar", StringComparison.OrdinalIgnoreCase))
         {
             return "tar";
+        }
+
+        if (ArchiveFormatCatalog.TryResolveFormatKey(Path.GetFileName(targetPath), Path.GetExtension(targetPath), out var formatKey) && formatKey != "zip")
+        {
+            throw new NotSupportedException($"Archives of type .{formatKey} cannot be written -> {targetPath}");
         }
 
         return "zip";
@@ -373,8 +388,11 @@ public sealed class ArchiveService : IArchiveService
 
             using var inputStream = File.OpenRead(tarPath);
             using var outputStream = File.Create(targetPath);
-            using var gzipStream = new GZipStream(outputStream, CompressionLevel.Optimal);
-            inputStream.CopyTo(gzipStream);
+            // A .tar.bz2 or .tbz2 target is compressed with bzip2 instead of gzip.
+            using Stream compressionStream = targetPath.EndsWith("bz2", StringComparison.OrdinalIgnoreCase)
+                ? SharpCompress.Compressors.BZip2.BZip2Stream.Create(outputStream, SharpCompress.Compressors.CompressionMode.Compress, false, false, false)
+                : new GZipStream(outputStream, CompressionLevel.Optimal);
+            inputStream.CopyTo(compressionStream);
         }
         finally
         {

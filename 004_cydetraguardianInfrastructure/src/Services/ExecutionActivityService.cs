@@ -58,11 +58,11 @@ public sealed class ExecutionActivityService : IExecutionActivityService
         {
             Decrement(_runningRules, ruleId);
             Decrement(_runningFolders, folderId);
-            // The current rule is cleared only if it is still this rule, so a later rule that
-            // started on the same folder is not wiped.
+            // The current rule is cleared only if it is still this rule, checked in the remove
+            // itself, so a later rule that started on the same folder is not wiped.
             if (_currentRuleByFolder.TryGetValue(folderId, out var currentRuleId) && currentRuleId == ruleId)
             {
-                _currentRuleByFolder.TryRemove(folderId, out _);
+                _currentRuleByFolder.TryRemove(new KeyValuePair<Guid, Guid>(folderId, ruleId));
             }
 
             // The folder snapshot is removed whatever rule it shows now, even if another scope on
@@ -137,10 +137,10 @@ public sealed class ExecutionActivityService : IExecutionActivityService
         while (source.TryGetValue(id, out var current))
         {
             // Count 1 or less removes the key instead of storing 0, so a finished id leaves no
-            // entry behind.
+            // entry behind; the remove only succeeds while the count is still the one read.
             if (current <= 1)
             {
-                if (source.TryRemove(id, out _))
+                if (source.TryRemove(new KeyValuePair<Guid, int>(id, current)))
                 {
                     return;
                 }

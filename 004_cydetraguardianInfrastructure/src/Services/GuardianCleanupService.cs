@@ -69,7 +69,7 @@ public sealed class GuardianCleanupService : IGuardianCleanupService
             try
             {
                 var info = CreateInfo(entry);
-                if (info.Exists && info.LastWriteTimeUtc < maxAgeThreshold.UtcDateTime)
+                if (info.Exists && GetLastWriteUtc(entry) < maxAgeThreshold.UtcDateTime)
                 {
                     DeleteEntry(entry);
                 }
@@ -94,13 +94,13 @@ public sealed class GuardianCleanupService : IGuardianCleanupService
         // The list is taken in full first, oldest last-write first, so the oldest are deleted
         // until the total fits.
         var entries = Directory.EnumerateFileSystemEntries(_paths.RecycleBinPath, "*", SearchOption.AllDirectories)
-            .Select(entry => new { Path = entry, Size = GetSize(entry), LastWriteUtc = CreateInfo(entry).LastWriteTimeUtc })
+            .Select(entry => new { Path = entry, Size = GetSize(entry), LastWriteUtc = GetLastWriteUtc(entry) })
             .OrderBy(x => x.LastWriteUtc)
             .ToList();
 
         // A directory's size includes its files, which are also listed as their own entries, so
-        // the total counts nested files more than once.
-        var currentSize = entries.Sum(x => x.Size);
+        // only files make up the total, and each delete takes off what was still there.
+        var currentSize = entries.Where(x => File.Exists(x.Path)).Sum(x => x.Size);
         foreach (var entry in entries)
         {
             if (currentSize <= maxBytes)
@@ -110,10 +110,11 @@ public sealed class GuardianCleanupService : IGuardianCleanupService
 
             try
             {
+                var size = GetSize(entry.Path);
                 DeleteEntry(entry.Path);
                 // The size is subtracted only on success; a failed delete leaves the total
                 // unchanged and the loop goes on to newer entries.
-                currentSize -= entry.Size;
+                currentSize -= size;
             }
             catch (Exception ex)
             {
@@ -124,6 +125,18 @@ public sealed class GuardianCleanupService : IGuardianCleanupService
 
     private static FileSystemInfo CreateInfo(string path)
         => File.Exists(path) ? new FileInfo(path) : new DirectoryInfo(path);
+
+    /// <summary>
+    /// A folder is as new as the newest entry inside it, so one that still holds recent files is
+    /// not judged old by its own time.
+    /// </summary>
+    private static DateTime GetLastWriteUtc(string path)
+        => Directory.Exists(path)
+            ? Directory.EnumerateFileSystemEntries(path, "*", SearchOption.AllDirectories)
+                .Select(entry => CreateInfo(entry).LastWriteTimeUtc)
+                .Append(new DirectoryInfo(path).LastWriteTimeUtc)
+                .Max()
+            : CreateInfo(path).LastWriteTimeUtc;
 
     /// <summary>
     /// A path that is gone counts as 0 bytes.

@@ -248,7 +248,14 @@ public sealed class JavaScriptActionService(
         cancellationToken.ThrowIfCancellationRequested();
         Directory.CreateDirectory(destinationDirectory);
         var target = GetUniquePath(Path.Combine(destinationDirectory, Path.GetFileName(sourcePath)));
-        File.Move(sourcePath, target);
+        if (Directory.Exists(sourcePath))
+        {
+            Directory.Move(sourcePath, target);
+        }
+        else
+        {
+            File.Move(sourcePath, target);
+        }
         return Task.FromResult(ActionExecutionResult.Succeeded($"JavaScript Move -> {target}", target));
     }
 

@@ -115,10 +115,20 @@ public sealed class WatcherCoordinator : IWatcherCoordinator, IAsyncDisposable
 
     public async Task PauseAsync(CancellationToken cancellationToken = default)
     {
-        IsPaused = true;
-        foreach (var watcher in _watchers.Values)
+        // Taken under the refresh lock, so a rebuild in progress neither breaks the loop nor
+        // builds watchers with the old pause state.
+        await _sync.WaitAsync(cancellationToken);
+        try
         {
-            watcher.EnableRaisingEvents = false;
+            IsPaused = true;
+            foreach (var watcher in _watchers.Values)
+            {
+                watcher.EnableRaisingEvents = false;
+            }
+        }
+        finally
+        {
+            _sync.Release();
         }
 
         _settingsService.Current.MonitoringPaused = true;
@@ -127,10 +137,18 @@ public sealed class WatcherCoordinator : IWatcherCoordinator, IAsyncDisposable
 
     public async Task ResumeAsync(CancellationToken cancellationToken = default)
     {
-        IsPaused = false;
-        foreach (var watcher in _watchers.Values)
+        await _sync.WaitAsync(cancellationToken);
+        try
         {
-            watcher.EnableRaisingEvents = true;
+            IsPaused = false;
+            foreach (var watcher in _watchers.Values)
+            {
+                watcher.EnableRaisingEvents = true;
+            }
+        }
+        finally
+        {
+            _sync.Release();
         }
 
         _settingsService.Current.MonitoringPaused = false;

@@ -183,6 +183,18 @@ public sealed class ActionTests(AppHostFixture app) : IAsyncLifetime
         File.SetLastWriteTimeUtc(recycled, DateTime.UtcNow.AddDays(-400));
         await cleanup.RunCleanupAsync();
         Assert.False(File.Exists(recycled));
+
+        // An old folder that still holds a recent file stays, and its 600 KB fit the 1 MB limit
+        // although the folders above the file hold it too.
+        var oldFolder = Path.Combine(Path.GetDirectoryName(recycled)!, "old");
+        var recent = Path.Combine(oldFolder, "sub", "recent.bin");
+        Directory.CreateDirectory(Path.GetDirectoryName(recent)!);
+        File.WriteAllBytes(recent, new byte[600 * 1024]);
+        Directory.SetLastWriteTimeUtc(oldFolder, DateTime.UtcNow.AddDays(-400));
+        _services.GetRequiredService<ISettingsService>().Current.Cleanup.RecycleBinMaxSizeMb = 1;
+        await cleanup.RunCleanupAsync();
+        Assert.True(File.Exists(recent));
+        Directory.Delete(oldFolder, recursive: true);
     }
 
     [Fact]
@@ -224,34 +236,70 @@ public sealed class ActionTests(AppHostFixture app) : IAsyncLifetime
         Assert.True(File.Exists(Path.Combine(Out, $"bundle.{format}")));
     }
 
-    [Fact]
-    public async Task WorkspacePipeline_RunsFollowingActionsInsideTheArchive_AndBacksUp()
+    [Theory]
+    [InlineData("pack.zip")]
+    [InlineData("pack.tgz")]
+    [InlineData("pack.tar.bz2")]
+    public async Task WorkspacePipeline_RunsFollowingActionsInsideTheArchive_AndBacksUp(string name)
     {
-        Directory.CreateDirectory(Root);
-        using (var zip = ZipFile.Open(Path.Combine(Root, "pack.zip"), ZipArchiveMode.Create))
+        var source = Path.Combine(_temp, "source");
+        Directory.CreateDirectory(source);
+        File.WriteAllText(Path.Combine(source, "a.txt"), "a");
+        using (var file = File.Create(Path.Combine(Root, name)))
         {
-            using var writer = new StreamWriter(zip.CreateEntry("a.txt").Open());
-            writer.Write("a");
+            if (name.EndsWith(".zip"))
+            {
+                ZipFile.CreateFromDirectory(source, file);
+            }
+            else
+            {
+                using Stream compressed = name.EndsWith(".bz2")
+                    ? SharpCompress.Compressors.BZip2.BZip2Stream.Create(file, SharpCompress.Compressors.CompressionMode.Compress, false, false, false)
+                    : new GZipStream(file, CompressionLevel.Optimal);
+                System.Formats.Tar.TarFile.CreateFromDirectory(source, compressed, includeBaseDirectory: false);
+            }
         }
 
         var folder = new MonitoredFolder { PhysicalPath = Root };
         Rule(folder,
             (RuleActionType.ZipWorkspacePipeline, $$"""{"BackupDirectory":"{{Json(Out)}}"}"""),
-            (RuleActionType.Copy, """{"DestinationPath":"copies"}"""));
+            (RuleActionType.Copy, """{"DestinationPath":"copies"}"""),
+            (RuleActionType.Rename, """{"RenamePattern":"{FileNameWithoutExtension}_renamed"}"""));
 
         var item = Assert.Single((await RunAsync(folder, dryRun: false)).Items);
 
         Assert.Equal(ExecutionStatus.Succeeded.ToString(), item.Status);
-        using var repacked = ZipFile.OpenRead(Path.Combine(Root, "pack.zip"));
-        Assert.Equal(["a.txt", "copies/a.txt"], repacked.Entries.Select(x => x.FullName).Order());
-        Assert.Single(Directory.GetFiles(Out, "pack-*.zip"));
+        var repacked = Path.Combine(_temp, "repacked");
+        await _services.GetRequiredService<IArchiveService>().ExtractZipAsync(Path.Combine(Root, name), repacked);
+        Assert.Equal(["a_renamed.txt", "copies/a.txt"], Directory.GetFiles(repacked, "*", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(repacked, x)).Order());
+        Assert.Single(Directory.GetFiles(Out, "pack*.zip"));
         Assert.False(Directory.Exists(Path.Combine(Root, "copies")));
+    }
+
+    [Fact]
+    public async Task WorkspacePipeline_CancelledRun_StillRemovesItsWorkspace()
+    {
+        var archivePath = Path.Combine(Root, "pack.zip");
+        ZipFile.Open(archivePath, ZipArchiveMode.Create).Dispose();
+        using var cancellation = new CancellationTokenSource();
+        var workspace = string.Empty;
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _services.GetRequiredService<IArchiveService>().ProcessWorkspaceAsync(archivePath, null!, (path, ct) =>
+        {
+            workspace = path;
+            cancellation.Cancel();
+            ct.ThrowIfCancellationRequested();
+            return Task.CompletedTask;
+        }, cancellation.Token));
+
+        Assert.False(Directory.Exists(workspace));
     }
 
     [Fact]
     public async Task JavaScript_MovesAFile_AndExtractsAnArchiveIntoItsOwnFolder()
     {
         Write("a.txt", "a");
+        Write("folder/b.txt", "b");
         using (var zip = ZipFile.Open(Path.Combine(Root, "pack.zip"), ZipArchiveMode.Create))
         {
             zip.CreateEntry("inner.txt");
@@ -260,12 +308,13 @@ public sealed class ActionTests(AppHostFixture app) : IAsyncLifetime
         var folder = new MonitoredFolder { PhysicalPath = Root };
         Rule(folder, (RuleActionType.RunJavaScript, """
             {"Script":"function run(ctx) { return ctx.extension === 'zip' ? { action: 'extractzip' } : { action: 'move', destinationPath: ctx.combinePath(ctx.rootFolderPath, 'js') }; }"}
-            """));
+            """)).TriggerConfig = """{"IncludeFiles":true,"IncludeDirectories":true}""";
 
         var result = await RunAsync(folder, dryRun: false);
 
         Assert.All(result.Items, x => Assert.Equal(ExecutionStatus.Succeeded.ToString(), x.Status));
         Assert.True(File.Exists(Path.Combine(Root, "js", "a.txt")));
+        Assert.True(File.Exists(Path.Combine(Root, "js", "folder", "b.txt")));
         Assert.True(File.Exists(Path.Combine(Root, "pack", "inner.txt")));
         Assert.True(File.Exists(Path.Combine(Root, "pack.zip")));
     }
