@@ -34,6 +34,10 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
     /// nothing.
     /// </summary>
     private int _totalCount;
+    /// <summary>
+    /// Counts filter reloads, so a page that was asked for before the newest one is dropped.
+    /// </summary>
+    private int _loadVersion;
 
     public HistoryBrowserDialog(IExecutionJournalService journalService)
     {
@@ -57,8 +61,8 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
         // SelectionChanged fires while BuildFilterCombos sets SelectedIndex in the constructor;
         // this guard keeps those early events from querying before the dialog is shown.
         if (!IsLoaded) return;
-        // Fire-and-forget, so two quick filter changes can run overlapping reloads and the one
-        // that finishes last fills the grid.
+        // Fire-and-forget, so two quick filter changes can run overlapping reloads; only the one
+        // started last fills the grid.
         _ = ReloadForFilterAsync();
     }
 
@@ -86,6 +90,7 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
 
     private async Task ReloadForFilterAsync()
     {
+        var version = ++_loadVersion;
         try
         {
             LoadingOverlay.Visibility = Visibility.Visible;
@@ -100,6 +105,10 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
                     .Select(x => new { x.Id, x.DisplayName })
                     .ToListAsync())
                 .ToDictionary(x => x.Id, x => x.DisplayName);
+            if (version != _loadVersion)
+            {
+                return;
+            }
 
             _allItems = page.Jobs
                 .Select(x => new HistoryRowItem
@@ -119,6 +128,11 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
 
             HistoryGrid.ItemsSource = _allItems;
         }
+        catch (Exception exception)
+        {
+            // Nothing awaits a reload started by a filter change, so the error is shown here.
+            MessageBox.Show(exception.Message, TryFindResource("Msg_Error") as string, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         finally
         {
             LoadingOverlay.Visibility = Visibility.Collapsed;
@@ -131,6 +145,7 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
         // reload has run.
         if (_loadedCount >= _totalCount) return;
 
+        var version = _loadVersion;
         try
         {
             LoadingOverlay.Visibility = Visibility.Visible;
@@ -143,6 +158,11 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
                     .Select(x => new { x.Id, x.DisplayName })
                     .ToListAsync())
                 .ToDictionary(x => x.Id, x => x.DisplayName);
+            // A filter change while the page was coming has replaced the rows it would extend.
+            if (version != _loadVersion)
+            {
+                return;
+            }
 
             _allItems.AddRange(page.Jobs.Select(x => new HistoryRowItem
             {

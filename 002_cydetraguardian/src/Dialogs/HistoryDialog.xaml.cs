@@ -25,6 +25,9 @@ namespace cydetra.guardian.Dialogs
         private int _loadedCount;
         private int _totalCount;
         private List<HistoryRowItem> _allItems = [];
+        // Counts filter reloads, so a page that was asked for before the newest one is dropped.
+        private int _loadVersion;
+        private bool _isLoadingMore;
 
         public HistoryDialog(IEnumerable<ExecutionJob> items, Guid folderId, string folderName, Guid? ruleId = null, string? ruleName = null)
         {
@@ -114,7 +117,8 @@ namespace cydetra.guardian.Dialogs
             }
 
             // The reload is deliberately not awaited so the handler can stay synchronous. Each
-            // call replaces the grid contents with a fresh first page for the current filters.
+            // call replaces the grid contents with a fresh first page for the current filters,
+            // unless a newer reload has started meanwhile.
             _ = ReloadForFilterAsync();
         }
 
@@ -162,20 +166,56 @@ namespace cydetra.guardian.Dialogs
 
         private async Task ReloadForFilterAsync()
         {
-            var page = await LoadPageAsync(reset: true).ConfigureAwait(true);
-            SetItems(page.Jobs, page.TotalCount);
+            var version = ++_loadVersion;
+            try
+            {
+                var page = await LoadPageAsync(reset: true).ConfigureAwait(true);
+                if (version == _loadVersion)
+                {
+                    SetItems(page.Jobs, page.TotalCount);
+                }
+            }
+            catch (Exception exception)
+            {
+                // The rows of the old filters are cleared and the error is shown, since nothing
+                // awaits this task.
+                if (version == _loadVersion)
+                {
+                    SetItems([], 0);
+                }
+
+                MessageBox.Show(exception.Message, LocalizationHelper.GetString("Msg_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void LoadMore_Click(object sender, RoutedEventArgs e)
         {
             // _totalCount comes from the last page returned by the service. Once the loaded count
-            // reaches it, the button does nothing and no query is sent.
-            if (_loadedCount >= _totalCount)
+            // reaches it, or while a page is still coming, the button does nothing and no query is
+            // sent.
+            if (_isLoadingMore || _loadedCount >= _totalCount)
             {
                 return;
             }
 
-            var page = await LoadPageAsync(reset: false).ConfigureAwait(true);
+            var version = _loadVersion;
+            _isLoadingMore = true;
+            Application.Models.HistoryPage page;
+            try
+            {
+                page = await LoadPageAsync(reset: false).ConfigureAwait(true);
+            }
+            finally
+            {
+                _isLoadingMore = false;
+            }
+
+            // A filter change while the page was coming has replaced the rows it would extend.
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             _allItems.AddRange(page.Jobs.Select(x => new HistoryRowItem
             {
                 StartedUtc = x.StartedUtc,

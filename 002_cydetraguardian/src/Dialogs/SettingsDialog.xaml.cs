@@ -109,8 +109,8 @@ public partial class SettingsDialog : cydetra.Controls.CydetraWindowNS.CydetraDl
     }
 
     /// <summary>
-    /// async void because it is an event handler; an exception from the delete is not caught here
-    /// and the in-progress overlay stays up with its close button hidden.
+    /// async void because it is an event handler; an exception from the delete is caught here and
+    /// shown in the overlay, whose close button then appears.
     /// </summary>
     private async void ClearHistoryNow_Click(object sender, RoutedEventArgs e)
     {
@@ -127,13 +127,20 @@ public partial class SettingsDialog : cydetra.Controls.CydetraWindowNS.CydetraDl
         // The progress overlay hides its close button, so the user cannot dismiss it until the
         // result overlay replaces it.
         ShowOperationOverlay("HistoryDelete_Title", "HistoryDelete_InProgress", showProgress: true);
-        var summary = await _journalService.DeleteHistoryAsync();
-        // Bytes to megabytes with binary units, e.g. 5,242,880 bytes gives 5.0.
-        var releasedMegabytes = summary.ReleasedBytes / 1024d / 1024d;
-        // The resource format is filled with deleted jobs, deleted items and released megabytes as
-        // placeholders 0, 1 and 2.
-        var message = string.Format(GetText("HistoryDelete_Result"), summary.DeletedJobs, summary.DeletedItems, releasedMegabytes);
-        ShowOperationOverlay("HistoryDelete_Title", message, showProgress: false);
+        try
+        {
+            var summary = await _journalService.DeleteHistoryAsync();
+            // Bytes to megabytes with binary units, e.g. 5,242,880 bytes gives 5.0.
+            var releasedMegabytes = summary.ReleasedBytes / 1024d / 1024d;
+            // The resource format is filled with deleted jobs, deleted items and released
+            // megabytes as placeholders 0, 1 and 2.
+            var message = string.Format(GetText("HistoryDelete_Result"), summary.DeletedJobs, summary.DeletedItems, releasedMegabytes);
+            ShowOperationOverlay("HistoryDelete_Title", message, showProgress: false);
+        }
+        catch (Exception exception)
+        {
+            ShowOperationOverlay("Msg_Error", exception.Message, showProgress: false);
+        }
     }
 
     private async void ExportHistory_Click(object sender, RoutedEventArgs e)
@@ -152,8 +159,15 @@ public partial class SettingsDialog : cydetra.Controls.CydetraWindowNS.CydetraDl
         }
 
         ShowOperationOverlay("HistoryExport_Title", "HistoryExport_InProgress", showProgress: true);
-        await _journalService.ExportHistoryCsvAsync(dialog.FileName);
-        ShowOperationOverlay("HistoryExport_Title", "HistoryExport_Result", showProgress: false);
+        try
+        {
+            await _journalService.ExportHistoryCsvAsync(dialog.FileName);
+            ShowOperationOverlay("HistoryExport_Title", "HistoryExport_Result", showProgress: false);
+        }
+        catch (Exception exception)
+        {
+            ShowOperationOverlay("Msg_Error", exception.Message, showProgress: false);
+        }
     }
 
     private void ShowHistoryBrowser_Click(object sender, RoutedEventArgs e)
@@ -179,11 +193,18 @@ public partial class SettingsDialog : cydetra.Controls.CydetraWindowNS.CydetraDl
         }
 
         ShowOperationOverlay("DiagnosticsExport_Title", "DiagnosticsExport_InProgress", showProgress: true);
-        // The version string is passed as a literal and is not read from the assembly.
-        var result = await _diagnosticExportService.ExportAsync(dialog.FileName, "1.1.2");
-        var megabytes = result.SizeBytes / 1024d / 1024d;
-        var message = string.Format(GetText("DiagnosticsExport_Result"), megabytes);
-        ShowOperationOverlay("DiagnosticsExport_Title", message, showProgress: false);
+        try
+        {
+            // The version string is passed as a literal and is not read from the assembly.
+            var result = await _diagnosticExportService.ExportAsync(dialog.FileName, "1.1.2");
+            var megabytes = result.SizeBytes / 1024d / 1024d;
+            var message = string.Format(GetText("DiagnosticsExport_Result"), megabytes);
+            ShowOperationOverlay("DiagnosticsExport_Title", message, showProgress: false);
+        }
+        catch (Exception exception)
+        {
+            ShowOperationOverlay("Msg_Error", exception.Message, showProgress: false);
+        }
     }
 
     private void ShowHelpOverlay(string titleKey, FlowDocument document)

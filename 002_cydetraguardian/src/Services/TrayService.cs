@@ -145,6 +145,8 @@ public sealed class TrayService : ITrayService, IDisposable
             });
         });
 
+        // The menu it replaces is disposed, so rebuilding on every pause change leaks no handles.
+        _notifyIcon.ContextMenuStrip?.Dispose();
         _notifyIcon.ContextMenuStrip = menu;
     }
 
@@ -353,8 +355,10 @@ public sealed class TrayService : ITrayService, IDisposable
                 TargetRuleId = ruleId
             }, dryRun: false);
         }
-        catch (Exception)
+        catch (Exception exception)
         {
+            // The rule did not run; the balloon says so instead of dropping the failure.
+            ShowNotification("Msg_Error", exception.Message, NotificationSeverity.Error);
         }
     }
 

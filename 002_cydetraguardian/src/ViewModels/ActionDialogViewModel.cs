@@ -337,7 +337,8 @@ public sealed partial class ActionDialogViewModel : ObservableObject
             // DestinationPath with no name pattern. That is split here into folder, name and
             // format, so "C:\out\report.tar.gz" gives folder "C:\out", pattern "report" and format
             // "tar.gz". It runs after the other fields are set because it overwrites
-            // DestinationPath, ZipNamePattern and SelectedArchiveCreateFormat.
+            // DestinationPath, ZipNamePattern and SelectedArchiveCreateFormat, and then decides the
+            // grouping again from the extracted name pattern.
             if (Result.ActionType == RuleActionType.CreateZip
                 && string.IsNullOrWhiteSpace(ZipNamePattern)
                 && TryDetectArchiveFormatFromPath(DestinationPath, out var detectedFormat))
@@ -346,6 +347,7 @@ public sealed partial class ActionDialogViewModel : ObservableObject
                 DestinationPath = System.IO.Path.GetDirectoryName(fullPath) ?? string.Empty;
                 ZipNamePattern = StripArchiveExtension(System.IO.Path.GetFileName(fullPath), detectedFormat);
                 SelectedArchiveCreateFormat = detectedFormat;
+                SelectedArchiveGroupingMode = ParseArchiveGroupingMode(config.GetValueOrDefault("ArchiveGroupingMode"), ZipNamePattern);
             }
         }
         catch

@@ -297,14 +297,15 @@ public sealed partial class MainWindowViewModel
     [RelayCommand(CanExecute = nameof(CanShowRuleHistoryWindow))]
     public async Task ShowRuleHistoryWindowAsync()
     {
-        if (SelectedFolder is null || SelectedRule is null)
+        if (SelectedFolder is not { } folder || SelectedRule is not { } rule)
         {
             return;
         }
 
-        // History is limited to the 200 most recent jobs for this folder and rule.
-        var jobs = await _journalService.GetRecentJobsAsync(200, SelectedFolder.Id, SelectedRule.Id).ConfigureAwait(true);
-        _dialogService.ShowHistoryDialog(jobs, SelectedFolder.Id, SelectedFolder.DisplayName, SelectedRule.Id, SelectedRule.Name);
+        // History is limited to the 200 most recent jobs for this folder and rule. Both are taken
+        // before the query, so a selection changed meanwhile does not relabel the dialog.
+        var jobs = await _journalService.GetRecentJobsAsync(200, folder.Id, rule.Id).ConfigureAwait(true);
+        _dialogService.ShowHistoryDialog(jobs, folder.Id, folder.DisplayName, rule.Id, rule.Name);
     }
 
     [RelayCommand(CanExecute = nameof(CanRunNow))]
