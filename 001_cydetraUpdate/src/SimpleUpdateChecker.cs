@@ -30,10 +30,10 @@ namespace cydetra.Update
 
                 using var http = new HttpClient();
                 var json = await http.GetStringAsync(manifestUrl).ConfigureAwait(false);
-                var options2 = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+                var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 // Case-insensitive matching lets the manifest use "latestVersion" or
                 // "LatestVersion" alike.
-                var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, options2);
+                var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, jsonOptions);
                 if (manifest == null || string.IsNullOrWhiteSpace(manifest.LatestVersion))
                     return;
 
