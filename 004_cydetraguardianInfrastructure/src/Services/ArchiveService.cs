@@ -41,7 +41,7 @@ public sealed class ArchiveService : IArchiveService
                 break;
             case "tar.gz":
             case "tar.bz2":
-                CreateTarGz(sourcePath, targetZipPath, entryName, cancellationToken);
+                CreateCompressedTar(sourcePath, targetZipPath, entryName, cancellationToken);
                 break;
             default:
                 CreateZip(sourcePath, targetZipPath, entryName, cancellationToken);
@@ -281,7 +281,7 @@ public sealed class ArchiveService : IArchiveService
             var existing = archive.Entries.FirstOrDefault(x => string.Equals(x.FullName, entryName, StringComparison.OrdinalIgnoreCase));
             existing?.Delete();
         }
-        ZipFileExtensions.CreateEntryFromFile(archive, sourcePath, entryName, CompressionLevel.Optimal);
+        archive.CreateEntryFromFile(sourcePath, entryName, CompressionLevel.Optimal);
     }
 
     private static string ResolveCreateArchiveFormat(string targetPath)
@@ -369,7 +369,7 @@ public sealed class ArchiveService : IArchiveService
         }
     }
 
-    private static void CreateTarGz(string sourcePath, string targetPath, string? entryName, CancellationToken cancellationToken)
+    private static void CreateCompressedTar(string sourcePath, string targetPath, string? entryName, CancellationToken cancellationToken)
     {
         var tarPath = Path.Combine(Path.GetTempPath(), $"cydetra.guardian.{Guid.NewGuid():N}.tar");
 

@@ -65,7 +65,6 @@ public sealed class GuardianCleanupService : IGuardianCleanupService
         // that may still be listed later, and the Exists check skips them.
         foreach (var entry in Directory.EnumerateFileSystemEntries(_paths.RecycleBinPath, "*", SearchOption.AllDirectories))
         {
-            cancellationAwareNoop();
             try
             {
                 var info = CreateInfo(entry);
@@ -83,10 +82,6 @@ public sealed class GuardianCleanupService : IGuardianCleanupService
         // The size limit runs after age cleanup, over what is left. At least 1 MB, e.g. 5 MB gives
         // 5,242,880 bytes.
         EnforceRecycleBinSize(Math.Max(1, settings.RecycleBinMaxSizeMb) * 1024L * 1024L);
-
-        void cancellationAwareNoop()
-        {
-        }
     }
 
     private void EnforceRecycleBinSize(long maxBytes)

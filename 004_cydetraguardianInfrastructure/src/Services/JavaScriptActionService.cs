@@ -370,15 +370,15 @@ public sealed class JavaScriptActionService(
 
     private async Task<ActionExecutionResult> NotifyAsync(string? title, string? message, bool toast, CancellationToken cancellationToken)
     {
-        var titleKey = string.IsNullOrWhiteSpace(title) ? "Notification_Title" : title;
+        var resolvedTitle = string.IsNullOrWhiteSpace(title) ? "Notification_Title" : title;
         var resolvedMessage = string.IsNullOrWhiteSpace(message) ? "Notification_Generic" : message;
         if (toast)
         {
-            await notificationService.NotifyToastAsync(titleKey, resolvedMessage, NotificationSeverity.Info, cancellationToken);
+            await notificationService.NotifyToastAsync(resolvedTitle, resolvedMessage, NotificationSeverity.Info, cancellationToken);
             return ActionExecutionResult.Succeeded($"JavaScript Toast -> {resolvedMessage}");
         }
 
-        await notificationService.NotifyAsync(titleKey, resolvedMessage, NotificationSeverity.Info, cancellationToken);
+        await notificationService.NotifyAsync(resolvedTitle, resolvedMessage, NotificationSeverity.Info, cancellationToken);
         return ActionExecutionResult.Succeeded($"JavaScript Notify -> {resolvedMessage}");
     }
 
