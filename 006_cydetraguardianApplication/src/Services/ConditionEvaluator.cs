@@ -143,8 +143,8 @@ public sealed class ConditionEvaluator : IConditionEvaluator
     private static bool MatchLong(long actual, RuleCondition condition)
     {
         // Numeric values are stored as text and parsed here for typed comparison.
-        var expected = long.TryParse(condition.Value, out var value) ? value : 0L;
-        var secondary = long.TryParse(condition.SecondaryValue, out var value2) ? value2 : 0L;
+        var expected = long.TryParse(condition.Value, out var parsedValue) ? parsedValue : 0L;
+        var secondary = long.TryParse(condition.SecondaryValue, out var parsedSecondary) ? parsedSecondary : 0L;
 
         return condition.Operator switch
         {
