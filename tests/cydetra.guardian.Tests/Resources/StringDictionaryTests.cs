@@ -30,7 +30,7 @@ public sealed class StringDictionaryTests
 
     [Theory]
     [InlineData("002_cydetraguardian/src/Resources/Lang")]
-    [InlineData("005_LicenseClient/src/Resources")]
+    [InlineData("src/License.Client/Resources")]
     public void EveryLanguageHasTheGermanKeysWithTheSamePlaceholders(string folder)
     {
         var german = Load(folder, "de");
