@@ -16,13 +16,7 @@ public sealed class ActiveStateDisplayConverter : IMultiValueConverter
         var text = values.Length > 0
             ? values[0]?.ToString() ?? string.Empty
             : string.Empty;
-        if (values.Length > 1 && values[1] is bool isActive)
-        {
-        }
-        else
-        {
-            isActive = false;
-        }
+        var isActive = values.Length > 1 && values[1] is true;
 
         // Blank text returns empty instead of showing only the inactive suffix.
         if (string.IsNullOrWhiteSpace(text))

@@ -24,7 +24,7 @@ public partial class AboutWindow : CydetraDlgWindow
         var versionText = Application.Current?.TryFindResource("Lbl_Version") as string ?? "Version {0}";
         // The format string takes one placeholder, filled with the version text; a resource that
         // contains no {0} shows its text without the version.
-        VersionTextBlock.Text = string.Format(versionText, "1.1.2");
+        VersionTextBlock.Text = string.Format(versionText, App.CurrentVersion);
         
         // App-Informationen befüllen
         LoadAppInfo();
@@ -60,7 +60,7 @@ public partial class AboutWindow : CydetraDlgWindow
         CompanyTextBlock.Text = companyText;
 
         var websiteText = app?.TryFindResource("Lbl_Website") as string 
-            ?? "https://www.vendor.example";
+            ?? AppConstants.WebSiteUrl;
         WebsiteTextBlock.Text = websiteText;
         
         // .NET Version

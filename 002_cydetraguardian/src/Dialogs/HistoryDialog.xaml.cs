@@ -147,7 +147,7 @@ namespace cydetra.guardian.Dialogs
         /// </summary>
         private void SetItems(IEnumerable<ExecutionJob> items, int? totalCount = null)
         {
-            var mapped = items.Select(x => new HistoryRowItem
+            _allItems = items.Select(x => new HistoryRowItem
             {
                 StartedUtc = x.StartedUtc,
                 Status = x.Status,
@@ -157,8 +157,6 @@ namespace cydetra.guardian.Dialogs
                 RuleAssignment = x.RuleDefinitionId is null ? LocalizationHelper.GetString("History_UnassignedRule") : (_ruleName ?? string.Empty),
                 ErrorMessage = x.ErrorMessage ?? string.Empty
             }).ToList();
-
-            _allItems = mapped;
             _loadedCount = _allItems.Count;
             _totalCount = totalCount ?? _allItems.Count;
             HistoryGrid.ItemsSource = _allItems;

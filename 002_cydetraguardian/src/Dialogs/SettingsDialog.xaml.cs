@@ -195,8 +195,8 @@ public partial class SettingsDialog : cydetra.Controls.CydetraWindowNS.CydetraDl
         ShowOperationOverlay("DiagnosticsExport_Title", "DiagnosticsExport_InProgress", showProgress: true);
         try
         {
-            // The version string is passed as a literal and is not read from the assembly.
-            var result = await _diagnosticExportService.ExportAsync(dialog.FileName, "1.1.2");
+            // The version comes from App.CurrentVersion and is not read from the assembly.
+            var result = await _diagnosticExportService.ExportAsync(dialog.FileName, App.CurrentVersion);
             var megabytes = result.SizeBytes / 1024d / 1024d;
             var message = string.Format(GetText("DiagnosticsExport_Result"), megabytes);
             ShowOperationOverlay("DiagnosticsExport_Title", message, showProgress: false);

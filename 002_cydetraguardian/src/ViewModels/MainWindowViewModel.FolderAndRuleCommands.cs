@@ -144,7 +144,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             WatcherRunning = snapshot.WatcherRunning;
             ActiveWatcherCount = snapshot.ActiveWatcherCount;
             UpdateMenuState();
-            RefreshMoveCommandStates();
+            RefreshCommandStates();
             ProcessExecutionIndicatorState();
         });
 

@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel
         // id in place.
         _activeFolderId = value.Id;
         UpdateMenuState();
-        RefreshMoveCommandStates();
+        RefreshCommandStates();
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ public sealed partial class MainWindowViewModel
         _activeRuleId = value?.Id;
         OnPropertyChanged(nameof(RunSelectedRuleHintText));
         UpdateMenuState();
-        RefreshMoveCommandStates();
+        RefreshCommandStates();
     }
 
     partial void OnMonitoringPausedChanged(bool value)
@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel
 
     partial void OnIsExecutionRunningChanged(bool value)
     {
-        RefreshMoveCommandStates();
+        RefreshCommandStates();
         UpdateMenuState();
         OnPropertyChanged(nameof(RunSelectedRuleHintText));
     }

@@ -146,7 +146,7 @@ public sealed partial class MainWindowViewModel: ObservableObject
 
         NotifyRuntimeSummaryChanged();
         UpdateMenuState();
-        RefreshMoveCommandStates();
+        RefreshCommandStates();
     }
 
     public void NotifyTriggerUiChanged()
@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel: ObservableObject
                                 && !string.Equals(current, _selectedRuleEditSnapshot, StringComparison.Ordinal);
         OnPropertyChanged(nameof(RunSelectedRuleHintText));
         UpdateMenuState();
-        RefreshMoveCommandStates();
+        RefreshCommandStates();
     }
 
     /// <summary>
@@ -590,7 +590,7 @@ public sealed partial class MainWindowViewModel: ObservableObject
     /// Must be called whenever selection, dirty state or execution state changes, because command
     /// availability is not re-evaluated otherwise.
     /// </summary>
-    private void RefreshMoveCommandStates()
+    private void RefreshCommandStates()
     {
         EditFolderCommand.NotifyCanExecuteChanged();
         DeleteFolderCommand.NotifyCanExecuteChanged();

@@ -669,14 +669,14 @@ public sealed partial class MainWindowViewModel
         await db.SaveChangesAsync().ConfigureAwait(true);
 
         // These refreshes run only after a successful save: the edit snapshot, the derived ordered
-        // lists, the move command states and the watcher are brought up to date with what is now
+        // lists, the command states and the watcher are brought up to date with what is now
         // stored.
         CaptureSelectedRuleEditSnapshot();
         OnPropertyChanged(nameof(WhenConditions));
         OnPropertyChanged(nameof(ExceptConditions));
         OnPropertyChanged(nameof(OrderedActions));
         OnPropertyChanged(nameof(OrderedRules));
-        RefreshMoveCommandStates();
+        RefreshCommandStates();
         UpdateMenuState();
         await _watcherCoordinator.RefreshAsync().ConfigureAwait(true);
         RefreshRuntimeStatus();
