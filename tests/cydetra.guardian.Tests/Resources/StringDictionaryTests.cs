@@ -29,7 +29,7 @@ public sealed class StringDictionaryTests
         => string.Join(",", Regex.Matches(text, @"\{(\d+)[^}]*\}").Select(m => m.Groups[1].Value).Distinct().Order());
 
     [Theory]
-    [InlineData("002_cydetraguardian/src/Resources/Lang")]
+    [InlineData("src/cydetra.guardian/Resources/Lang")]
     [InlineData("src/License.Client/Resources")]
     public void EveryLanguageHasTheGermanKeysWithTheSamePlaceholders(string folder)
     {
@@ -62,7 +62,7 @@ public sealed class StringDictionaryTests
             .Concat(Keys<TriggerType>("TriggerType_"))
             .Concat(Keys<RuleSanityIssueCode>("RuleSanity_"));
 
-        var german = Load("002_cydetraguardian/src/Resources/Lang", "de");
+        var german = Load("src/cydetra.guardian/Resources/Lang", "de");
         Assert.Empty(expected.Except(german.Keys));
     }
 }
